@@ -1,4 +1,4 @@
-using PelleNex;
+using GladCoreLib;
 
 using System;
 

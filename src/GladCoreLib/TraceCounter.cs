@@ -1,0 +1,45 @@
+using System;
+
+namespace GladCoreLib
+{
+    /// <summary>
+    /// The client's counters, read and set by id. Once ClientShell.TraceCounterWin has mapped the
+    /// shared counter block they live there, so every process of the client sees the same values;
+    /// until then they are this process's own.
+    /// </summary>
+    public static class TraceCounter
+    {
+        public const uint MaxCounters = 1024;
+        public const uint WOS_TERM_MODE_ID = 60;
+        public const uint TRACE_LEVEL_ID = 61;
+
+        private static readonly uint[] mLocal = new uint[MaxCounters];
+        private static unsafe uint* mShared = null;
+
+        public static unsafe void Attach(IntPtr block)
+        {
+            mShared = (uint*)block.ToPointer();
+        }
+
+        public static unsafe uint GetCounter(uint id)
+        {
+            if (id >= MaxCounters) return 0;
+            return mShared != null ? mShared[id] : mLocal[id];
+        }
+
+        public static unsafe void SetCounter(uint id, uint value)
+        {
+            if (id >= MaxCounters) return;
+            if (mShared != null) mShared[id] = value;
+            else mLocal[id] = value;
+        }
+
+        /// <summary>
+        /// Set when the client runs in a terminal-server session.
+        /// </summary>
+        public static bool WOS_TERM_MODE
+        {
+            get { return GetCounter(WOS_TERM_MODE_ID) != 0; }
+        }
+    }
+}
