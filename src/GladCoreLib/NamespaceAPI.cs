@@ -1,0 +1,35 @@
+using System;
+using user;
+
+namespace GladCoreLib
+{
+    /// <summary>
+    /// Login calls to the cloud. A successful login makes its access point and token the session's.
+    /// </summary>
+    public class NamespaceAPI : NamespaceAPIBase
+    {
+        public static LoginResult LoginToCloud(string AccessPoint, string UserName, string Password)
+        {
+            return Session(AccessPoint, Call<LoginResult>(AccessPoint, "/api/login", new { User = UserName, Password = Password }));
+        }
+
+        /// <summary>
+        /// Logs in again with the token of an earlier session.
+        /// </summary>
+        public static LoginResult LoginToCloud(string AccessPoint, string SessionToken)
+        {
+            return Session(AccessPoint, Call<LoginResult>(AccessPoint, "/api/tokenlogin", null, SessionToken));
+        }
+
+        protected static LoginResult Session(string AccessPoint, LoginResult lr)
+        {
+            if (lr.Success)
+            {
+                mAccessPoint = AccessPoint;
+                mSessionToken = lr.Token;
+                AppProxyToken = lr.AppProxyToken;
+            }
+            return lr;
+        }
+    }
+}
