@@ -606,6 +606,54 @@ DataSize);
             return false;
         }
 
+        private const uint mQuickTrackFlag = 1;
+
+        /// <summary>
+        /// The live figures of a task from the native engine's view; mAllTasksId sums every task in
+        /// it. A task that is not in the view leaves the values as they are. False when the view is
+        /// not mapped or the id is no task id. TotalSize is the size of the work in flight and
+        /// TotalSizeProcessed the part of it done.
+        /// </summary>
+        public unsafe static bool GetSTaskInfoEx1(string TaskId, ref int TotalSub, ref int Running, ref int Failed,
+            ref int Processed, ref int Verify, ref long TotalSize, ref long TotalSizeProcessed, ref int Speed)
+        {
+            Guid Id;
+            if (mTaskInfo == null || !Guid.TryParse(TaskId, out Id)) return false;
+            byte[] IdBytes = Id.ToByteArray();
+            bool Found = false;
+            uint Count = Math.Min(mTaskInfo->Count, (uint)mMaxRunningTask);
+            for (int i = 0; i < Count; i++)
+            {
+                SCHEDULEDTASKSTATUS* Task = mTasks + i;
+                if (Id != mAllTasksId && !EqualGuid(IdBytes, Task->TaskId)) continue;
+                if (!Found)
+                {
+                    TotalSub = Running = Failed = Processed = Verify = Speed = 0;
+                    TotalSize = TotalSizeProcessed = 0;
+                    Found = true;
+                }
+                TotalSub += Task->TotalSub;
+                Running += Task->Running;
+                Failed += Task->Failed;
+                Processed += Task->Processed;
+                Verify += Task->Verify;
+                TotalSize += (long)Task->TaskSize;
+                TotalSizeProcessed += (long)Task->ProcessedSize;
+                Speed += (int)Task->Speed;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Asks the native engine to refresh the view often, while the console watches a task.
+        /// </summary>
+        public unsafe static void EnableQuickTaskTrack(bool Enable)
+        {
+            if (mTaskInfo == null) return;
+            if (Enable) mTaskInfo->Flags |= mQuickTrackFlag;
+            else mTaskInfo->Flags &= ~mQuickTrackFlag;
+        }
+
     }
 
     /// <summary>
@@ -666,6 +714,37 @@ DataSize);
                 System.Diagnostics.Trace.WriteLine("[TaskScoreBoard]Initialize, excep:" + excep.Message);
             }
             return false;
+        }
+
+        /// <summary>
+        /// The subtasks of a scheduled task (their OwnerId) that the native engine runs now.
+        /// </summary>
+        public unsafe static System.Collections.Generic.List<WOSTaskScoreBoardTask> GetRunningTasks(string TaskId)
+        {
+            var List = new System.Collections.Generic.List<WOSTaskScoreBoardTask>();
+            Guid Owner;
+            if (mTaskInfo == null || !Guid.TryParse(TaskId, out Owner)) return List;
+            byte[] OwnerBytes = Owner.ToByteArray();
+            byte[] Id = new byte[16];
+            uint Count = Math.Min(mTaskInfo->Count, (uint)mMaxRunningTask);
+            for (int i = 0; i < Count; i++)
+            {
+                RUNNINGTASKSTATUS* Task = mTasks + i;
+                if (!EqualGuid(OwnerBytes, Task->OwnerId)) continue;
+                Marshal.Copy((IntPtr)Task->TaskId, Id, 0, 16);
+                List.Add(new WOSTaskScoreBoardTask
+                {
+                    TaskId = new Guid(Id).ToString(),
+                    OwnerId = Owner.ToString(),
+                    Name = GetUTF8String(Task->TaskName, 64),
+                    Target = GetUTF8String(Task->TaskTarget, 252),
+                    Desc = GetUTF8String(Task->Desc, 256),
+                    TotalProgress = Task->TotalProgress,
+                    Progress = Task->Progress,
+                    Flags = Task->Flags,
+                });
+            }
+            return List;
         }
     }
 

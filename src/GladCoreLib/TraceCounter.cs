@@ -12,6 +12,8 @@ namespace GladCoreLib
         public const uint MaxCounters = 1024;
         public const uint WOS_TERM_MODE_ID = 60;
         public const uint TRACE_LEVEL_ID = 61;
+        public const uint BANDWIDTH_INBOUND_ID = 83;
+        public const uint BANDWIDTH_OUTBOUND_ID = 84;
 
         private static readonly uint[] mLocal = new uint[MaxCounters];
         private static unsafe uint* mShared = null;
@@ -32,6 +34,19 @@ namespace GladCoreLib
             if (id >= MaxCounters) return;
             if (mShared != null) mShared[id] = value;
             else mLocal[id] = value;
+        }
+
+        /// <summary>
+        /// Bytes per second received from and sent to the cloud, as the native engine counts them.
+        /// </summary>
+        public static long WOS_BANDWIDTH_INBOUND
+        {
+            get { return GetCounter(BANDWIDTH_INBOUND_ID); }
+        }
+
+        public static long WOS_BANDWIDTH_OUTBOUND
+        {
+            get { return GetCounter(BANDWIDTH_OUTBOUND_ID); }
         }
 
         /// <summary>

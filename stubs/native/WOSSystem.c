@@ -1,6 +1,8 @@
 /*
  * Stand-in for WOSSystem.dll, the product's native engine, which only exists for Windows.
- * A plain stand-in: control, session, scheduler and tray calls succeed and do nothing else.
+ * A plain stand-in: control, session, scheduler and tray calls succeed and do nothing else, but
+ * for deleting a subtask, which removes its row from the task's subtask database
+ * (<profile>\<user>\scheduler\<task>.db, table SubTasks, as the client's SubTaskMgr keeps it).
  * The profile folder comes from the WOS_PROFILE_ROOT environment variable. The attached-folder
  * calls (path conversion, detach, stop-sync) work on the LocalFoldersEx setting that the client
  * keeps in <profile>\gsettings.db, records "local\tcloud\tattached\tsync" one per line.
@@ -12,6 +14,7 @@
 #include <string.h>
 #include <strings.h>
 #include <stdio.h>
+#include <glob.h>
 #include <sqlite3.h>
 
 typedef uint16_t wch;
@@ -65,7 +68,6 @@ void WOSSysCtrl_SetSessionInfo(uint32_t h, const wch *ap, const wch *changeId, c
 void WOSSysCtrl_SetAppProxyToken(uint32_t h, const wch *token) { (void)h; (void)token; }
 void WOSSys_StartCommandChannel(void) { }
 void WOSSys_HandleCloudProxyCmd(const wch *id, const wch *cmd, const wch *para) { (void)id; (void)cmd; (void)para; }
-void WOSScheduler_DeleteSubTask(const wch *task, int index) { (void)task; (void)index; }
 uint32_t WOSScheduler__PausePendingTask(const char *task) { (void)task; return WR_OK; }
 uint32_t WOSScheduler__ResumePendingTask(const char *task) { (void)task; return WR_OK; }
 uint32_t WOSScheduler__ForceStartPendingTask(const char *task) { (void)task; return WR_OK; }
@@ -202,3 +204,31 @@ static uint32_t clear_flag(const char *name, int key, int field)
 
 uint32_t WOSDropFolder_Deatch(const char *local) { return clear_flag(local, 0, 2); }
 uint32_t WOSDropFolder_StopSync(const char *cloud) { return clear_flag(cloud, 1, 3); }
+
+/* ---- subtasks, from the SubTasks table of <profile>\<user>\scheduler\<task>.db ---- */
+
+void WOSScheduler_DeleteSubTask(const wch *task, int index)
+{
+    const char *root = getenv("WOS_PROFILE_ROOT");
+    char id[128], pattern[4096];
+    size_t n = 0;
+    glob_t g;
+    if (!root || !task) return;
+    for (; task[n] && n + 1 < sizeof id; n++) id[n] = task[n] < 0x80 ? (char)task[n] : '_';
+    id[n] = 0;
+    snprintf(pattern, sizeof pattern, "%s\\*\\scheduler\\%s.db", root, id);
+    if (glob(pattern, GLOB_NOESCAPE, NULL, &g) != 0) return;
+    for (size_t i = 0; i < g.gl_pathc; i++) {
+        sqlite3 *db = NULL;
+        sqlite3_stmt *st;
+        if (sqlite3_open_v2(g.gl_pathv[i], &db, SQLITE_OPEN_READWRITE, NULL) == SQLITE_OK &&
+            sqlite3_prepare_v2(db, "DELETE FROM SubTasks WHERE TaskId=?1 AND SubIndex=?2", -1, &st, NULL) == SQLITE_OK) {
+            sqlite3_bind_text(st, 1, id, -1, SQLITE_TRANSIENT);
+            sqlite3_bind_int(st, 2, index);
+            sqlite3_step(st);
+            sqlite3_finalize(st);
+        }
+        sqlite3_close(db);
+    }
+    globfree(&g);
+}
