@@ -26,6 +26,11 @@ namespace GladCoreLib
             if (Level >= LevelInfo) Write("I", s);
         }
 
+        public static void TraceW(string s)
+        {
+            if (Level >= LevelError) Write("W", s);
+        }
+
         public static void TraceE(string s)
         {
             if (Level >= LevelError) Write("E", s);

@@ -32,6 +32,14 @@ namespace GladCoreLib
             Reason = e.Message;
         }
 
+        /// <summary>
+        /// A cloud item that is not there (a new result each time, since Reason can be set).
+        /// </summary>
+        public static WOSRESULT WR_NOT_FOUND
+        {
+            get { return new WOSRESULT(WR_NOT_FOUND_CODE, "NotFound"); }
+        }
+
         public bool Success
         {
             get { return mErrorCode == 0; }

@@ -60,6 +60,7 @@ namespace CloudServer
         {
             DataDir = Path.GetFullPath(dataDir);
             AddLoginRoutes();
+            AddFileRoutes();
         }
 
         public static int Main(string[] args)
