@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using GladCoreLib;
@@ -49,6 +50,73 @@ namespace ClientShell
         public static void DisableOffline(string Folder)
         {
             FileSysDB.SetOfflineFolder(Folder, false);
+        }
+
+        /// <summary>
+        /// Downloads the cloud folder, with everything under it, to the local folder attached to
+        /// it; a cloud folder with no local place gives WR_NOT_FOUND.
+        /// </summary>
+        public static WOSRESULT ForceSyncFolder(string CloudFolder)
+        {
+            string local = AttachedFolders.GetLocalPath(CloudFolder);
+            if (string.IsNullOrEmpty(local))
+            {
+                GTrace.TraceE("[FileServer][forcesync]not attached:" + CloudFolder);
+                return WOSRESULT.WR_NOT_FOUND;
+            }
+            WOSRESULT wr = DownloadFolder(CloudFolder.TrimEnd('/'), local);
+            GTrace.TraceI("[FileServer][forcesync]" + CloudFolder + "->" + local + ":" + wr.Reason);
+            return wr;
+        }
+
+        private static WOSRESULT DownloadFolder(string CloudFolder, string LocalFolder)
+        {
+            object h;
+            List<CloudFileInfo> items = null;
+            WOSRESULT wr = CloudFileHandleMgr.OpenExistingFile(out h, CloudFolder.Length == 0 ? "/" : CloudFolder, true, "FileServer");
+            if (!wr.Success) return wr;
+            wr = CloudFileHandleMgr.ListDir(out items, (CloudFileHandle)h);
+            CloudFileHandleMgr.CloseFileHandle((CloudFileHandle)h);
+            if (!wr.Success) return wr;
+            Directory.CreateDirectory(LocalFolder);
+            foreach (CloudFileInfo item in items)
+            {
+                string cloud = CloudFolder + "/" + item.RecordName;
+                string local = Path.Combine(LocalFolder, item.RecordName);
+                wr = item.IsFolder ? DownloadFolder(cloud, local) : DownloadFile(cloud, local);
+                if (!wr.Success) return wr;
+            }
+            return wr;
+        }
+
+        private class LocalFileWriter : CloudFileReaderInterface
+        {
+            public FileStream mFile;
+
+            public void OnData(long offset, byte[] data, int n)
+            {
+                mFile.Position = offset;
+                mFile.Write(data, 0, n);
+            }
+        }
+
+        private static WOSRESULT DownloadFile(string CloudName, string LocalName)
+        {
+            LocalFileWriter writer = new LocalFileWriter();
+            CloudFile file = new CloudFile(CloudName, writer);
+            try
+            {
+                using (writer.mFile = new FileStream(LocalName, FileMode.Create, FileAccess.Write))
+                    return file.OpenForRead();
+            }
+            catch (Exception e)
+            {
+                return new WOSRESULT(e);
+            }
+            finally
+            {
+                file.Close();
+            }
         }
 
         /// <summary>

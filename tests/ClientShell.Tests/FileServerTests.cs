@@ -32,6 +32,34 @@ namespace ClientShell.Tests
         }
 
         [Fact]
+        public void ForceSyncDownloadsTheCloudFolderToItsAttachedFolder()
+        {
+            using (var cloud = new Cloud())
+            {
+                Assert.True(NamespaceAPI.LoginToCloud(cloud.AccessPoint, "ann@example.com", "ann-secret-1").Success);
+                byte[] big = new byte[300000];
+                new Random(1).NextBytes(big);
+                object h;
+                int written;
+                Assert.True(CloudFileHandleMgr.CreateNew(out h, "/Documents/Sub", true, "test").Success);
+                CloudFileHandleMgr.CloseFileHandle((CloudFileHandle)h);
+                Assert.True(CloudFileHandleMgr.CreateNew(out h, "/Documents/Sub/big.bin", false, "test").Success);
+                Assert.True(CloudFileHandleMgr.WriteFile(out written, (CloudFileHandle)h, 0, big).Success);
+                CloudFileHandleMgr.CloseFileHandle((CloudFileHandle)h);
+
+                string docs = Directory.CreateDirectory(Path.Combine(mRoot, "Docs")).FullName;
+                File.WriteAllText(Path.Combine(docs, "welcome.txt"), "an older, longer local copy of the file");
+                Assert.True(FileServer.AttachLocalFolder(docs, "/Documents").Success);
+                Assert.True(FileServer.ForceSyncFolder("/Documents").Success);
+                Assert.Equal(File.ReadAllBytes(Path.Combine(cloud.DataDir, "files", "ann@example.com", "Documents", "welcome.txt")),
+                    File.ReadAllBytes(Path.Combine(docs, "welcome.txt")));
+                Assert.Equal(big, File.ReadAllBytes(Path.Combine(docs, "Sub", "big.bin")));
+
+                Assert.Equal(WOSRESULT.WR_NOT_FOUND_CODE, FileServer.ForceSyncFolder("/Projects").mErrorCode);
+            }
+        }
+
+        [Fact]
         public void OfflineFoldersAreListedUntilDisabled()
         {
             FileServer.EnableOfflineEx("/Docs");
