@@ -37,6 +37,7 @@ namespace ClientShell
 
         public void MonitorFunc()
         {
+            if (PelleNex.TraceCounter.WOS_IS_OFFLINE_EX) RetryTokenLogin();
         }
 
         private void RetryTokenLogin()

@@ -21,6 +21,22 @@ namespace GladCoreLib
             return Session(AccessPoint, Call<LoginResult>(AccessPoint, "/api/tokenlogin", null, SessionToken));
         }
 
+        /// <summary>
+        /// The second step of a login that answered SecondAuthRequired: its Context1 and the code.
+        /// </summary>
+        public static LoginResult SecondStepAuth(string AccessPoint, string Context1, string Code)
+        {
+            return Session(AccessPoint, Call<LoginResult>(AccessPoint, "/api/secondstepauth", new { Context1 = Context1, Code = Code }));
+        }
+
+        /// <summary>
+        /// The signed-in user's settings for a device.
+        /// </summary>
+        public static MetaResult XAGetUserSettings(string DeviceId)
+        {
+            return Call<MetaResult>("/api/usersettings", new { DeviceId = DeviceId });
+        }
+
         protected static LoginResult Session(string AccessPoint, LoginResult lr)
         {
             if (lr.Success)

@@ -66,6 +66,36 @@ namespace GladCoreLib
             return Call<T>(mAccessPoint, path, body, mSessionToken);
         }
 
+        /// <summary>
+        /// Asks the cloud to mail the second-step code of a login that needs it (the login's
+        /// SecondAuthToken).
+        /// </summary>
+        public static Result Send2FCodeToEmail(string ap, string token)
+        {
+            return Call<Result>(ap, "/api/send2facode", new { SecondAuthToken = token });
+        }
+
+        /// <summary>
+        /// The branding values of a brand; asked before a login too, so it needs no session.
+        /// </summary>
+        public static MetaResult GetBrandingSettings(string ap, string brId)
+        {
+            return Call<MetaResult>(ap, "/api/branding", new { BrandId = brId });
+        }
+
+        /// <summary>
+        /// The share drives that the signed-in user maps to drive letters.
+        /// </summary>
+        public static DriveLetterListResult GetDriveLetterList()
+        {
+            return Call<DriveLetterListResult>("/api/driveletters", null);
+        }
+
+        public static EnumDeviceResult XAGetOwnDevices()
+        {
+            return Call<EnumDeviceResult>("/api/devices", null);
+        }
+
         private static T Read<T>(HttpWebResponse response) where T : Result, new()
         {
             string text = new StreamReader(response.GetResponseStream(), Encoding.UTF8).ReadToEnd();

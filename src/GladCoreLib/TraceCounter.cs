@@ -12,6 +12,8 @@ namespace GladCoreLib
         public const uint MaxCounters = 1024;
         public const uint WOS_TERM_MODE_ID = 60;
         public const uint TRACE_LEVEL_ID = 61;
+        public const uint WOS_IS_OFFLINE_EX_ID = 62;
+        public const uint DRIVE_LETTER_ID = 63;
 
         private static readonly uint[] mLocal = new uint[MaxCounters];
         private static unsafe uint* mShared = null;
@@ -40,6 +42,32 @@ namespace GladCoreLib
         public static bool WOS_TERM_MODE
         {
             get { return GetCounter(WOS_TERM_MODE_ID) != 0; }
+        }
+
+        /// <summary>
+        /// Set while the client runs offline (started without an answer from the cloud).
+        /// </summary>
+        public static bool WOS_IS_OFFLINE_EX
+        {
+            get { return GetCounter(WOS_IS_OFFLINE_EX_ID) != 0; }
+            set { SetCounter(WOS_IS_OFFLINE_EX_ID, value ? 1u : 0u); }
+        }
+
+        /// <summary>
+        /// The letter of the mounted client drive ("Q"), or null while none is mounted.
+        /// </summary>
+        public static string GetDriveLetter()
+        {
+            uint c = GetCounter(DRIVE_LETTER_ID);
+            return c == 0 ? null : ((char)c).ToString();
+        }
+
+        /// <summary>
+        /// Set by the code that mounts the client drive; null or empty when it is unmounted.
+        /// </summary>
+        public static void SetDriveLetter(string DriveLetter)
+        {
+            SetCounter(DRIVE_LETTER_ID, string.IsNullOrEmpty(DriveLetter) ? 0u : char.ToUpperInvariant(DriveLetter[0]));
         }
     }
 }

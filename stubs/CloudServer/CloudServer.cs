@@ -60,6 +60,7 @@ namespace CloudServer
         {
             DataDir = Path.GetFullPath(dataDir);
             AddLoginRoutes();
+            AddBrandingRoutes(); AddAccountRoutes();
         }
 
         public static int Main(string[] args)
