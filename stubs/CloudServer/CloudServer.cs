@@ -61,6 +61,8 @@ namespace CloudServer
             DataDir = Path.GetFullPath(dataDir);
             AddLoginRoutes();
             AddFileRoutes();
+            AddBrandingRoutes();
+            AddAccountRoutes();
         }
 
         public static int Main(string[] args)
