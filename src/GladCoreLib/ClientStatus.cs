@@ -15,6 +15,33 @@ namespace GladCoreLib
     }
 
     /// <summary>
+    /// The client's state and session for the console (/clientctrl/status).
+    /// </summary>
+    public class ClientCtrlStatus
+    {
+        public ClientState ClientShellState { get; set; }
+        public string MountProcess { get; set; }
+        public string MountShare { get; set; }
+        public string MountLoc { get; set; }
+        public string MountShareLoc { get; set; }
+        public string MainColorCode { get; set; }
+        public string AccessPoint { get; set; }
+        public string SessionToken { get; set; }
+        public string InstanceId { get; set; }
+        public string UserName { get; set; }
+        public string SystrayIconLoc { get; set; }
+        public string UserId { get; set; }
+        public string CookieDomain { get; set; }
+        public string ProductName { get; set; }
+        public string ProductIcon { get; set; }
+
+        public string GetString()
+        {
+            return JsonConvert.SerializeObject(this, Formatting.None);
+        }
+    }
+
+    /// <summary>
     /// Sync progress of the system sync tasks (/clientctrl/syncstatus) or of one task (taskstats).
     /// </summary>
     public class ClientSyncStatus
