@@ -20,6 +20,22 @@ namespace GladCoreLib
     }
 
     /// <summary>
+    /// How the current login was started.
+    /// </summary>
+    public enum LoginMethod
+    {
+        Password,
+        TokenLogin,
+        TicketLogin,
+    }
+
+    public enum ClientCmdResult
+    {
+        ClientCmd_OK,
+        ClientCmd_NotFound,
+    }
+
+    /// <summary>
     /// The client's control and session state (MelnoLin.WindowsClientControl builds on it).
     /// </summary>
     public class ClientCtrl
@@ -41,6 +57,27 @@ namespace GladCoreLib
         public static string mFirstName = null;
         public static string mLastName = null;
         public static LoginResult mLastLoginResult = null;
+
+        // The login being made: how, with what, and whether the command line asked for it.
+        public static LoginMethod mLoginMethod = LoginMethod.Password;
+        public static bool mCmdLineLogin = false;
+        public static bool mAutoLogin = false;
+        public static string mPassword = null;
+
+        /// <summary>
+        /// The worker that runs the login calls, one at a time.
+        /// </summary>
+        public static AsynTaskPool mSTAPool = null;
+
+        /// <summary>
+        /// The access point an installer named (HandleInitialBranding).
+        /// </summary>
+        public static string DefaultAccessPoint { get; set; }
+
+        /// <summary>
+        /// A reason that replaces the next login failure's.
+        /// </summary>
+        public static string LastError { get; set; }
 
         /// <summary>
         /// This installation's id, kept in the settings as DropFolderLocalId.
@@ -69,6 +106,67 @@ namespace GladCoreLib
         public static string SessionUserName
         {
             get { return mUserName; }
+        }
+
+        /// <summary>
+        /// Starts the parts the client needs before a login: the login worker and the local web
+        /// server that takes logins and the console's calls.
+        /// </summary>
+        public static void InitializeClientControl()
+        {
+            if (mSTAPool == null)
+                mSTAPool = new AsynTaskPool(1);
+            WOSRESULT wr = LocalWebServer.Start();
+            if (!wr.Success)
+                GTrace.TraceE("[ClientCtrl][InitializeClientControl]web server:" + wr.Reason);
+        }
+
+        /// <summary>
+        /// Starts what works in the signed-in user's profile.
+        /// </summary>
+        public static void StartClientControl()
+        {
+            TaskScheduler.Initialize();
+            GTrace.TraceI("[ClientCtrl][StartClientControl]" + mUserName);
+        }
+
+        /// <summary>
+        /// Ends the session; with DeleteToken the saved login is forgotten, so the next start asks
+        /// for a login.
+        /// </summary>
+        public static void StopClientControl(bool DeleteToken)
+        {
+            if (DeleteToken)
+                WOSSettings.Delete(SavedSessionSetting);
+            ClientShellState = ClientState.None;
+            GTrace.TraceI("[ClientCtrl][StopClientControl]" + DeleteToken);
+        }
+
+        public static void UninitializeControl()
+        {
+            LocalWebServer.Stop();
+        }
+
+        /// <summary>
+        /// Logs in with the token that the last session saved.
+        /// </summary>
+        public static bool StartTokenLogin(SavedTokenInfo Token)
+        {
+            GTrace.TraceI("[ClientCtrl][StartTokenLogin]" + Token.UserName + "," + Token.AccessPoint);
+            mLoginMethod = LoginMethod.TokenLogin;
+            mCurrentAccessPoint = Token.AccessPoint;
+            return MelnoLin.WindowsClientControl.OnLoginDone(NamespaceAPI.LoginToCloud(Token.AccessPoint, Token.Token));
+        }
+
+        /// <summary>
+        /// Logs in with a one-time ticket (from the installer or the web login).
+        /// </summary>
+        public static bool TicketLogin(string AccessPoint, string Ticket)
+        {
+            GTrace.TraceI("[ClientCtrl][TicketLogin]" + AccessPoint);
+            mLoginMethod = LoginMethod.TicketLogin;
+            mCurrentAccessPoint = AccessPoint;
+            return MelnoLin.WindowsClientControl.OnLoginDone(NamespaceAPI.TicketLogin(AccessPoint, Ticket));
         }
 
         /// <summary>

@@ -14,6 +14,14 @@ namespace GladCoreLib
         }
 
         /// <summary>
+        /// Logs in with a one-time login ticket.
+        /// </summary>
+        public static LoginResult TicketLogin(string AccessPoint, string Ticket)
+        {
+            return Session(AccessPoint, Call<LoginResult>(AccessPoint, "/api/ticketlogin", new { Ticket = Ticket }));
+        }
+
+        /// <summary>
         /// Logs in again with the token of an earlier session.
         /// </summary>
         public static LoginResult LoginToCloud(string AccessPoint, string SessionToken)

@@ -42,6 +42,27 @@ namespace CloudServer
                 }
                 return LoginReply(u, NewSavedSession(u));
             });
+            // Ticket login: {Ticket}, a one-time ticket of tickets.json (ticket -> user's email),
+            // used up by the login.
+            Route("/api/ticketlogin", r =>
+            {
+                string ticket = (string)r.Body["Ticket"];
+                CloudUser u = null;
+                lock (mSessionFileLock)
+                {
+                    string path = DataPath("tickets.json");
+                    var tickets = File.Exists(path) ? JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(path)) : new Dictionary<string, string>();
+                    string email;
+                    if (ticket != null && tickets.TryGetValue(ticket, out email))
+                    {
+                        u = Users().FirstOrDefault(x => string.Equals(x.Email, email, StringComparison.OrdinalIgnoreCase));
+                        tickets.Remove(ticket);
+                        File.WriteAllText(path, JsonConvert.SerializeObject(tickets, Formatting.Indented));
+                    }
+                }
+                if (u == null) return new { Success = false, Reason = "InvalidTicket" };
+                return LoginReply(u, NewSavedSession(u));
+            });
             // Token login: the session token of an earlier login.
             Route("/api/tokenlogin", r =>
             {

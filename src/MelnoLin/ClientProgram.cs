@@ -1,0 +1,148 @@
+using System;
+using System.Threading;
+using GladCoreLib;
+
+namespace MelnoLin
+{
+    /// <summary>
+    /// The client program: starts WindowsClientControl with itself as the client, and stands for
+    /// the tray and the Explorer shell by printing what they would show.
+    ///
+    ///   ClientShell.exe [--ap URL --user NAME --password PASSWORD] [--drive LETTER]
+    ///
+    /// With an access point, user and password it logs in at once and exits with 99 when that
+    /// fails; otherwise it logs in with the saved token, or waits for a login on /nativelogin.
+    /// </summary>
+    public class ClientProgram : IWindowsClientInterface
+    {
+        private static readonly ManualResetEvent mStopped = new ManualResetEvent(false);
+        private readonly string mAccessPoint;
+        private readonly string mUserName;
+        private readonly string mPassword;
+        private readonly string mDriveLetter = "G";
+
+        public ClientProgram(string[] Args)
+        {
+            for (int i = 0; i + 1 < Args.Length; i += 2)
+            {
+                switch (Args[i])
+                {
+                    case "--ap": mAccessPoint = Args[i + 1]; break;
+                    case "--user": mUserName = Args[i + 1]; break;
+                    case "--password": mPassword = Args[i + 1]; break;
+                    case "--drive": mDriveLetter = Args[i + 1]; break;
+                }
+            }
+        }
+
+        public static int Main(string[] Args)
+        {
+            var client = new ClientProgram(Args);
+            ClientShell.WinOSCore.TrayMessage += m => Print("tray: " + m);
+            Console.CancelKeyPress += (s, e) =>
+            {
+                e.Cancel = true;
+                WindowsClientControl.StopClient(false, false);
+            };
+            if (!WindowsClientControl.StartClient(client))
+            {
+                Print("the client could not start");
+                return 1;
+            }
+            mStopped.WaitOne();
+            return 0;
+        }
+
+        private static void Print(string Msg)
+        {
+            Console.WriteLine("[client] " + Msg);
+        }
+
+        public bool CanStart()
+        {
+            return true;
+        }
+
+        public bool InitializeNativeClient()
+        {
+            Print("control server on http://127.0.0.1:" + LocalWebServer.Port);
+            return true;
+        }
+
+        public bool UninitializeNativeClient()
+        {
+            return true;
+        }
+
+        public bool HandleCommandLineLogion()
+        {
+            if (string.IsNullOrEmpty(mAccessPoint) || string.IsNullOrEmpty(mUserName) || mPassword == null)
+                return false;
+            ClientCtrl.mCmdLineLogin = true;
+            WindowsClientControl.ExecuteClientCmd(ClientCmd.AccessPoint, mAccessPoint);
+            WindowsClientControl.ExecuteClientCmd(ClientCmd.UserName, mUserName);
+            WindowsClientControl.ExecuteClientCmd(ClientCmd.Password, mPassword);
+            WindowsClientControl.ExecuteClientCmd(ClientCmd.StartCloudLogin, null);
+            return true;
+        }
+
+        public bool StartCleanLogin()
+        {
+            ClientCtrl.mLoginMethod = LoginMethod.Password;
+            ClientCtrl.ClientShellState = ClientState.TokenTried;
+            Print("waiting for a login: POST access point, user and password (one per line) to http://127.0.0.1:" + LocalWebServer.Port + "/nativelogin");
+            return true;
+        }
+
+        public bool StartUIShell()
+        {
+            bool mounted = WindowsClientControl.MountClientDefaltDrive(mDriveLetter);
+            Print("signed in as " + ClientCtrl.SessionUserName + " at " + ClientCtrl.AccessPoint + (mounted ? ", drive " + mDriveLetter + ": mounted" : ", drive not mounted"));
+            return mounted;
+        }
+
+        public void StopUIShell(bool Restart)
+        {
+            WindowsClientControl.UnMountClientDrive();
+            Print("stopped");
+            if (Restart)
+                WindowsClientControl.StartClient(this);
+            else
+                mStopped.Set();
+        }
+
+        public bool StartSecondAuthLogin(user.LoginResult lr)
+        {
+            ClientCtrl.mLastLoginResult = lr;
+            ClientCtrl.ClientShellState = ClientState.Local2FA;
+            Print("second factor needed: POST to /email2facode for a code, then the code to /2falogin (or /cancel2fa)");
+            return true;
+        }
+
+        public void OnLoginFailedWith2FAConfig(user.LoginResult lr)
+        {
+            Print("login needs a second factor set up first: " + lr.Reason);
+        }
+
+        public void OnLoginFailed(WOSRESULT wResult)
+        {
+            Print("login failed: " + wResult.Reason);
+        }
+
+        public void ShowNotificationMessage(string Msg)
+        {
+            Print(Msg);
+        }
+
+        public bool OnCheckAccessPoint(string AccessPoint, string DomainId, string Ticket)
+        {
+            Print("installed for " + AccessPoint);
+            return false;
+        }
+
+        public void LogoutClient(bool DeleteToken)
+        {
+            WindowsClientControl.StopClient(DeleteToken, false);
+        }
+    }
+}
