@@ -89,7 +89,6 @@ namespace MelnoLin
         public bool StartCleanLogin()
         {
             ClientCtrl.mLoginMethod = LoginMethod.Password;
-            ClientCtrl.ClientShellState = ClientState.TokenTried;
             Print("waiting for a login: POST access point, user and password (one per line) to http://127.0.0.1:" + LocalWebServer.Port + "/nativelogin");
             return true;
         }
