@@ -100,7 +100,7 @@ namespace ClientShell
             }
         }
 
-        private static WOSRESULT DownloadFile(string CloudName, string LocalName)
+        internal static WOSRESULT DownloadFile(string CloudName, string LocalName)
         {
             LocalFileWriter writer = new LocalFileWriter();
             CloudFile file = new CloudFile(CloudName, writer);

@@ -145,7 +145,7 @@ namespace GladCoreLib
             return (dt ?? new DataTable()).Rows;
         }
 
-        private static List<SubTask> GetTasks(string TaskId, SubTaskState State)
+        public static List<SubTask> GetTasks(string TaskId, SubTaskState State)
         {
             List<SubTask> list = new List<SubTask>();
             CSDatabaseInterface db = Open(TaskId);

@@ -86,7 +86,7 @@ namespace GladCoreLib
             return Query(null);
         }
 
-        private static WOSCheduledTask GetTask(string TaskId)
+        public static WOSCheduledTask GetTask(string TaskId)
         {
             List<WOSCheduledTask> list = Query(TaskId ?? "");
             return list.Count > 0 ? list[0] : null;
@@ -155,6 +155,19 @@ namespace GladCoreLib
             bool found = Update(TaskId, "Paused", 0);
             if (found && ClientOSEnv.DeviceTaskScheduler != null) ClientOSEnv.DeviceTaskScheduler.ResumeScheduledTask(TaskId);
             return Done(found, TaskId);
+        }
+
+        public static WOSRESULT SetScheduledTaskName(string TaskId, string Name)
+        {
+            return Done(Update(TaskId, "Name", Name ?? ""), TaskId);
+        }
+
+        /// <summary>
+        /// When the task is due next (UTC ISO); empty for not until started.
+        /// </summary>
+        public static WOSRESULT SetNextRun(string TaskId, string NextRun)
+        {
+            return Done(Update(TaskId, "NextRun", NextRun ?? ""), TaskId);
         }
 
         /// <summary>
