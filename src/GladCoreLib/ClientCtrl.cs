@@ -127,6 +127,7 @@ namespace GladCoreLib
         public static void StartClientControl()
         {
             TaskScheduler.Initialize();
+            ClientBackupMgr.RunDueBackupSets();
             GTrace.TraceI("[ClientCtrl][StartClientControl]" + mUserName);
         }
 
