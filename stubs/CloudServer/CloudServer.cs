@@ -60,6 +60,9 @@ namespace CloudServer
         {
             DataDir = Path.GetFullPath(dataDir);
             AddLoginRoutes();
+            AddFileRoutes();
+            AddBrandingRoutes();
+            AddAccountRoutes();
         }
 
         public static int Main(string[] args)
