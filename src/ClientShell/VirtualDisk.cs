@@ -193,11 +193,11 @@ namespace ClientShell
     /// <summary>
     /// The bits of PRJ_NOTIFY_TYPES are those of the notifications they ask for.
     /// </summary>
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    [StructLayout(LayoutKind.Sequential)]
     public struct PRJ_NOTIFICATION_MAPPING
     {
         public PRJ_NOTIFICATION NotificationBitMask;
-        [MarshalAs(UnmanagedType.LPWStr)] public string NotificationRoot;
+        public IntPtr NotificationRoot;
     }
 
     [StructLayout(LayoutKind.Sequential)]
