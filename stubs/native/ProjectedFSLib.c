@@ -42,7 +42,7 @@ typedef struct { uint32_t d1; uint16_t d2, d3; uint8_t d4[8]; } GUID;
 #define E_INVALIDARG HR(87)
 enum { ERR_NOT_FOUND = 2, ERR_PATH = 3, ERR_DENIED = 5, ERR_HANDLE = 6, ERR_EOF = 38, ERR_EXISTS = 80,
        ERR_BUFFER = 122, ERR_NOT_EMPTY = 145, ERR_ALREADY = 183, ERR_UNAVAILABLE = 369,
-       ERR_INVALID_OP = 373, ERR_NOT_REPARSE = 4390 };
+       ERR_INVALID_OP = 373, ERR_NOT_REPARSE = 4390, ERR_REPARSE = 4395 };
 
 /* PRJ_FILE_STATE, PRJ_UPDATE_TYPES, PRJ_UPDATE_FAILURE_CAUSES, PRJ_NOTIFICATION */
 enum { ST_PLACEHOLDER = 1, ST_HYDRATED = 2, ST_FULL = 8, ST_TOMBSTONE = 0x10 };
@@ -304,7 +304,7 @@ HRESULT PrjMarkDirectoryAsPlaceholder(const WCHAR *rootPathName, const WCHAR *ta
     struct stat st;
     Meta m;
     Narrow(rootPathName, root, sizeof root);
-    Narrow(targetPathName ? targetPathName : rootPathName, target, sizeof target);
+    Narrow(targetPathName && *targetPathName ? targetPathName : rootPathName, target, sizeof target);
     if (!virtualizationInstanceID) return E_INVALIDARG;
     if (lstat(target, &st) != 0) return FromErrno(errno);
     if (!S_ISDIR(st.st_mode)) return HR(267);
@@ -316,7 +316,7 @@ HRESULT PrjMarkDirectoryAsPlaceholder(const WCHAR *rootPathName, const WCHAR *ta
     }
     if (!GetMeta(root, &m) || !m.IsRoot) return HR(ERR_NOT_REPARSE);
     if (strncmp(target, root, strlen(root)) != 0 || target[strlen(root)] != '/') return E_INVALIDARG;
-    if (GetMeta(target, &m)) return S_OK;
+    if (GetMeta(target, &m)) return HR(ERR_REPARSE);
     m.State = ST_PLACEHOLDER;
     if (versionInfo) m.Version = *versionInfo;
     return SetMeta(target, &m) == 0 ? S_OK : FromErrno(errno);
@@ -389,7 +389,7 @@ HRESULT PrjUpdateFileIfNeeded(void *context, const WCHAR *destinationFileName, c
     Narrow(destinationFileName, rel, sizeof rel);
     Join(full, in->Root, rel);
     uint32_t state = DiskState(full, &m, &st);
-    if (!state) return S_OK; /* not on disk: the projection already shows the provider's item */
+    if (!state) return HR(ERR_NOT_FOUND); /* a virtual item: nothing cached to update */
     uint32_t causes = Forbidden(state, &m, &st, updateFlags);
     if (causes) {
         if (failureReason) *failureReason = causes;
@@ -420,7 +420,7 @@ HRESULT PrjDeleteFile(void *context, const WCHAR *destinationFileName, uint32_t 
     Narrow(destinationFileName, rel, sizeof rel);
     Join(full, in->Root, rel);
     uint32_t state = DiskState(full, &m, &st);
-    if (!state) return S_OK;
+    if (!state) return HR(ERR_NOT_FOUND);
     if (!*rel) return E_INVALIDARG;
     uint32_t causes = Forbidden(state, &m, &st, updateFlags);
     if (causes) {
@@ -679,15 +679,29 @@ static HRESULT Enumerate(Instance *in, const char *rel, const char *full, Entrie
     return hr;
 }
 
-/* Everything under an item onto disk and hydrated, as before it leaves the root. */
+/*
+ * Everything under an item onto disk and hydrated, as before it leaves the root; each file is
+ * opened for it, as a copy would read it.
+ */
+HRESULT OsApp_Open(const WCHAR *path, uint32_t disposition, uint8_t directory, int64_t *handle);
+HRESULT OsApp_Close(int64_t handle);
+
 static HRESULT Expand(Instance *in, const char *rel, const char *full)
 {
     struct stat st;
     Entries l = {0};
     HRESULT hr = S_OK;
     char crel[PATH_MAX], cfull[PATH_MAX];
+    WCHAR w[PATH_MAX];
+    int64_t h;
     if (lstat(full, &st) != 0) return FromErrno(errno);
-    if (!S_ISDIR(st.st_mode)) return Hydrate(in, rel, full);
+    if (!S_ISDIR(st.st_mode)) {
+        hr = OsApp_Open(Widen(full, w, PATH_MAX), 3, 0, &h);
+        if (hr < 0) return hr;
+        hr = Hydrate(in, rel, full);
+        OsApp_Close(h);
+        return hr;
+    }
     hr = Enumerate(in, rel, full, &l);
     for (int i = 0; hr >= 0 && i < l.Count; i++) {
         snprintf(crel, sizeof crel, "%s%s%s", rel, *rel ? "/" : "", l.Items[i].Name);

@@ -180,12 +180,17 @@ namespace ClientShell.Tests
 
             Assert.Equal(0, OsApp_Move(OnDrive("/Documents"), OnDrive("/Papers")));
             Assert.Equal(welcome, CloudText("/Papers/hello.txt"));
+            // Moved out of the drive: the folder goes from the cloud, its files come along whole.
+            string outside = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Assert.Equal(0, OsApp_Move(OnDrive("/Papers"), outside));
+            Assert.Equal(welcome, File.ReadAllText(Path.Combine(outside, "hello.txt")));
+            Assert.Null(CloudText("/Papers/hello.txt"));
 
             Assert.Equal(0, OsApp_Delete(OnDrive("/Projects/plan.txt")));
             Assert.Null(CloudText("/Projects/plan.txt"));
             Assert.Equal(0, OsApp_Delete(OnDrive("/Projects")));
             Assert.False(Directory.Exists(Path.Combine(mCloud.DataDir, "files", "ann@example.com", "Projects")));
-            Assert.Equal(new[] { "Papers\\" }, List("/"));
+            Assert.Empty(List("/"));
         }
 
         [Fact]
@@ -240,6 +245,58 @@ namespace ClientShell.Tests
             Assert.Equal(0, OsApp_Close(h));
             Write("/Projects/after.txt", CreateNew, "not sent");
             Assert.Null(CloudText("/Projects/after.txt"));
+        }
+    
+        [Fact]
+        public void ACloudUpdateReplacesAFullFileOnlyWhenNewerThanTheLocalCopy()
+        {
+            // A local edit makes both full (and is uploaded on close, a change of this session).
+            Write("/Projects/plan.txt", OpenExisting, new string('l', 100));
+            Write("/Documents/welcome.txt", OpenExisting, new string('l', 200));
+            File.SetLastWriteTime(OnDrive("/Projects/plan.txt"), DateTime.Now.AddHours(1));
+
+            CloudWrite("/Projects/plan.txt", new string('c', 300));
+            CloudWrite("/Documents/welcome.txt", new string('c', 300));
+            Until(() => Encoding.UTF8.GetString(Read("/Documents/welcome.txt")) == new string('c', 300));
+            Assert.Equal(new string('l', 100), Encoding.UTF8.GetString(Read("/Projects/plan.txt")));
+            VirtualDisk.PrjGetOnDiskFileState(OnDrive("/Projects/plan.txt"), out PRJ_FILE_STATE state);
+            Assert.Equal(PRJ_FILE_STATE.PRJ_FILE_STATE_FULL, state);
+        }
+
+        [Fact]
+        public void ACloudDeleteOfTheWholeRootLeavesTheDrivesRoot()
+        {
+            string plan = Encoding.UTF8.GetString(Read("/Projects/plan.txt"));
+            Read("/Documents/welcome.txt");
+            OnCloud("/api/file/open", "/", "/api/file/delete", new { Delete = true });
+            // Then the other device brings back welcome.txt and deletes it: its local copy goes.
+            Assert.True(NamespaceAPIBase.Call<Result>(mCloud.AccessPoint, "/api/file/create", new { Path = "/Documents", IsDir = true }, mDevice).Success);
+            OnCloud("/api/file/create", "/Documents/welcome.txt");
+            OnCloud("/api/file/open", "/Documents/welcome.txt", "/api/file/delete", new { Delete = true });
+            Until(() => !File.Exists(OnDrive("/Documents/welcome.txt")));
+
+            Assert.Equal(plan, File.ReadAllText(OnDrive("/Projects/plan.txt")));
+            VirtualDisk.PrjGetOnDiskFileState(mRoot, out PRJ_FILE_STATE state);
+            Assert.Equal(PRJ_FILE_STATE.PRJ_FILE_STATE_PLACEHOLDER, state);
+        }
+
+        [Fact]
+        public void AFileTheCloudLacksIsNotUploadedOnCloseAndItsHandleIsReleased()
+        {
+            // Written while the drive did not see it: full on disk, not in the cloud, so the
+            // open notification gets no cloud handle and the close has none to upload through.
+            File.WriteAllText(OnDrive("/local.txt"), "local only");
+            Write("/local.txt", OpenExisting, "LOCAL");
+            Assert.Null(CloudText("/local.txt"));
+            Assert.Equal("LOCAL only", File.ReadAllText(OnDrive("/local.txt")));
+            GladCloudFileHandle h;
+            uint pid = (uint)System.Diagnostics.Process.GetCurrentProcess().Id;
+            Assert.Equal(HRESULT.E_FILENOTFOUND.RawValue, FileClientHandleMgr.OpenExisting("/local.txt", true, true, out h, pid, "app").RawValue);
+
+            // The same process can then make the file anew, and that one is uploaded.
+            Assert.Equal(0, OsApp_Delete(OnDrive("/local.txt")));
+            Write("/local.txt", CreateNew, "made anew");
+            Assert.Equal("made anew", CloudText("/local.txt"));
         }
     }
 }
