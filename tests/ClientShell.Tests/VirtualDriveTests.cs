@@ -138,6 +138,10 @@ namespace ClientShell.Tests
             Directory.CreateDirectory(Path.Combine(files, "69a884c0-9f3b-4736-af57-cca7c3cdc1b8"));
             File.WriteAllText(Path.Combine(files, "Zebra.txt"), "z");
             File.WriteAllText(Path.Combine(files, "apple.txt"), "a");
+            // Being deleted: the other device holds it open, marked for delete.
+            File.WriteAllText(Path.Combine(files, "old.txt"), "o");
+            HandleReply h = NamespaceAPIBase.Call<HandleReply>(mCloud.AccessPoint, "/api/file/open", new { Path = "/old.txt" }, mDevice);
+            Assert.True(NamespaceAPIBase.Call<Result>(mCloud.AccessPoint, "/api/file/delete", new { Handle = h.Handle, Delete = true }, mDevice).Success);
 
             Assert.Equal(new[] { "apple.txt", "Documents\\", "Projects\\", "Zebra.txt" }, List("/"));
             Assert.Equal(new[] { "welcome.txt" }, List("/Documents"));
