@@ -14,6 +14,8 @@ namespace GladCoreLib
         public const uint TRACE_LEVEL_ID = 61;
         public const uint WOS_IS_OFFLINE_EX_ID = 62;
         public const uint DRIVE_LETTER_ID = 63;
+        public const uint BANDWIDTH_INBOUND_ID = 83;
+        public const uint BANDWIDTH_OUTBOUND_ID = 84;
 
         private static readonly uint[] mLocal = new uint[MaxCounters];
         private static unsafe uint* mShared = null;
@@ -34,6 +36,19 @@ namespace GladCoreLib
             if (id >= MaxCounters) return;
             if (mShared != null) mShared[id] = value;
             else mLocal[id] = value;
+        }
+
+        /// <summary>
+        /// Bytes per second received from and sent to the cloud, as the native engine counts them.
+        /// </summary>
+        public static long WOS_BANDWIDTH_INBOUND
+        {
+            get { return GetCounter(BANDWIDTH_INBOUND_ID); }
+        }
+
+        public static long WOS_BANDWIDTH_OUTBOUND
+        {
+            get { return GetCounter(BANDWIDTH_OUTBOUND_ID); }
         }
 
         /// <summary>
