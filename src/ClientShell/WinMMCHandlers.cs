@@ -143,10 +143,6 @@ namespace ClientShell
 
             PelleNex.LocalWebServer.RemoveRequestHandler("/clientctrl/getdevicepolicysettings");
             PelleNex.LocalWebServer.RemoveRequestHandler("/clientctrl/setdevicepolicysetting"); 
-            PelleNex.LocalWebServer.RemoveRequestHandler("/clientctrl/logevent");
-            PelleNex.LocalWebServer.RemoveRequestHandler("/clientctrl/deletesubtask");
-            PelleNex.LocalWebServer.RemoveRequestHandler("/clientctrl/enumuserdevices");
-            PelleNex.LocalWebServer.RemoveRequestHandler("/clientctrl/getusersettings");
         }
 
         static void HandleEnableOffline(HttpListenerContext context)

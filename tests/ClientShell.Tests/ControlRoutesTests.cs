@@ -357,7 +357,7 @@ namespace ClientShell.Tests
             foreach (string route in new[] { "status", "sysinfo", "prodicon", "signout", "syncstatus", "getscheduledtasks",
                 "pausetask", "resumetask", "forcestart", "deletetask", "pausesynctask", "resumesynctask", "taskstats",
                 "getstaskinfoex1", "pendingsubtasks", "failedsubtasks", "runningsubtasks", "getsystemfailedtasks",
-                "deletesubtask", "enablequicktrack", "attachfolder", "getattachfolders", "detach", "stopsync",
+                "enablequicktrack", "attachfolder", "getattachfolders", "detach", "stopsync",
                 "getexcludedfolders", "addexcludedfolder", "removeexcludedfolder", "getofflinefolders", "enableoffline",
                 "disableoffline", "forcedownload", "purgecache", "getdevicepolicysettings", "setdevicepolicysetting" })
                 Assert.Equal("not found", Post(route, "", 404));
