@@ -74,7 +74,7 @@ namespace MelnoLin
             IntPtr DehydrateRangeArray,
             uint DehydrateRangeCount,
             CF_UPDATE_FLAGS UpdateFlags,
-            ref int UpdateUsn,
+            ref long UpdateUsn,
             IntPtr Overlapped
             );
 
@@ -104,7 +104,7 @@ namespace MelnoLin
             IntPtr FileIdentity,
             uint FileIdentityLength,
             CF_CONVERT_FLAGS ConvertFlags,
-            ref int UpdateUsn,
+            ref long UpdateUsn,
             IntPtr Overlapped
             );
 
@@ -115,7 +115,7 @@ namespace MelnoLin
         public static extern HRESULT CfSetInSyncState(IntPtr FileHandle,
             CF_IN_SYNC_STATE InSyncState,
             CF_SET_IN_SYNC_FLAGS InSyncFlags,
-            ref int UpdateUsn
+            ref long UpdateUsn
             );
 
         [DllImport("CldApi.dll", CharSet = CharSet.Auto, SetLastError = true)]
@@ -525,7 +525,7 @@ namespace MelnoLin
             byte[] identity = System.Text.Encoding.UTF8.GetBytes(CloudPath);
             IntPtr identityPointer = Marshal.AllocHGlobal(identity.Length);
             Marshal.Copy(identity, 0, identityPointer, identity.Length);
-            int outint = 0;
+            long outint = 0;
             // CfConvertToPlaceholder needs a Win32 handle, which is taken from the protected
             // oplock handle. It stays usable only while hOut is open, so hOut is closed after the
             // convert call and never before.
@@ -562,7 +562,7 @@ namespace MelnoLin
             // sized correctly.
             IntPtr identityPointer = Marshal.AllocHGlobal(identity.Length);
             Marshal.Copy(identity, 0, identityPointer, identity.Length);
-            int outint = 0;
+            long outint = 0;
             // The placeholder identity is replaced with the CloudPath bytes. Metadata and
             // dehydrate ranges are passed as zero, so only the identity and the UpdateFlags take
             // effect.
@@ -594,7 +594,7 @@ namespace MelnoLin
                         + ", failed:" + res.HexString);
                 return false;
             }
-            int outint = 0;
+            long outint = 0;
             IntPtr outh = CfGetWin32HandleFromProtectedHandle(hOut);
             res = CfSetInSyncState(outh, InSyncState,
                 CF_SET_IN_SYNC_FLAGS.CF_SET_IN_SYNC_FLAG_NONE, ref outint);

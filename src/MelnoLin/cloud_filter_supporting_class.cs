@@ -235,6 +235,7 @@ namespace MelnoLin
     public struct CF_PARA_TRANSFERDATA
     {
         public uint ParamSize;
+        private readonly uint pad;   // the native union starts at byte 8
         public CF_OPERATION_TRANSFER_DATA_FLAGS Flags;
         public int CompletionStatus;
         /// <summary>
@@ -248,6 +249,7 @@ namespace MelnoLin
     public struct CF_PARA_TRANSFERPLACEHOLDERS
     {
         public uint ParamSize;
+        private readonly uint pad;   // the native union starts at byte 8
         public CF_OPERATION_TRANSFER_PLACEHOLDERS_FLAGS Flags;
         public int CompletionStatus;
         /// <summary>

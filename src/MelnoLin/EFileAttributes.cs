@@ -1,0 +1,13 @@
+namespace MelnoLin
+{
+    using System;
+
+    /// <summary>
+    /// The dwFlagsAndAttributes of CreateFile.
+    /// </summary>
+    [Flags]
+    public enum EFileAttributes : uint
+    {
+        Normal = 0x00000080,
+    }
+}
