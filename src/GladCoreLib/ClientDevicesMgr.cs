@@ -37,7 +37,6 @@ namespace GladCoreLib
 
         public static void Initialize()
         {
-            mVDisk = new DefaultClientDriveVDisk();
             mCallbacks = new PRJ_CALLBACKS
             {
                 StartDirectoryEnumerationCallback = OnStartEnumeration,
@@ -55,8 +54,11 @@ namespace GladCoreLib
         /// </summary>
         public static void Start()
         {
-            if (mVDisk == null || mStarted)
+            if (mStarted)
                 return;
+            // The drive lives in the signed-in user's folder, so it is made once the user is known.
+            if (mVDisk == null)
+                mVDisk = new DefaultClientDriveVDisk();
             HRESULT hr = MarkRoot();
             if (hr.Failed)
             {

@@ -8,10 +8,13 @@ namespace MelnoLin
     /// The client program: starts WindowsClientControl with itself as the client, and stands for
     /// the tray and the Explorer shell by printing what they would show.
     ///
-    ///   ClientShell.exe [--ap URL --user NAME --password PASSWORD] [--drive LETTER]
+    ///   ClientShell.exe [--ap URL (--user NAME --password PASSWORD | --ticket TICKET)] [--drive LETTER]
+    ///                   [--agent server]
     ///
     /// With an access point, user and password it logs in at once and exits with 99 when that
-    /// fails; otherwise it logs in with the saved token, or waits for a login on /nativelogin.
+    /// fails; with an access point and a login ticket it logs in with the ticket; otherwise it
+    /// logs in with the saved token, or waits for a login on /nativelogin. "--agent server" runs it
+    /// as a server agent, which only a tenant admin may sign in to.
     /// </summary>
     public class ClientProgram : IWindowsClientInterface
     {
@@ -19,6 +22,7 @@ namespace MelnoLin
         private readonly string mAccessPoint;
         private readonly string mUserName;
         private readonly string mPassword;
+        private readonly string mTicket;
         private readonly string mDriveLetter = "G";
 
         public ClientProgram(string[] Args)
@@ -31,6 +35,8 @@ namespace MelnoLin
                     case "--user": mUserName = Args[i + 1]; break;
                     case "--password": mPassword = Args[i + 1]; break;
                     case "--drive": mDriveLetter = Args[i + 1]; break;
+                    case "--ticket": mTicket = Args[i + 1]; break;
+                    case "--agent": ClientOSEnv.ClientEnvType = Args[i + 1] == "server" ? EnvOSType.ServerAgent : EnvOSType.WinClient; break;
                 }
             }
         }
@@ -39,11 +45,13 @@ namespace MelnoLin
         {
             var client = new ClientProgram(Args);
             ClientShell.WinOSCore.TrayMessage += m => Print("tray: " + m);
-            Console.CancelKeyPress += (s, e) =>
+            // Ctrl-C or a termination request stops the client as a sign-out would, keeping the
+            // saved login.
+            new Thread(() =>
             {
-                e.Cancel = true;
+                Mono.Unix.UnixSignal.WaitAny(new[] { new Mono.Unix.UnixSignal(Mono.Unix.Native.Signum.SIGINT), new Mono.Unix.UnixSignal(Mono.Unix.Native.Signum.SIGTERM) });
                 WindowsClientControl.StopClient(false, false);
-            };
+            }) { IsBackground = true, Name = "Signals" }.Start();
             if (!WindowsClientControl.StartClient(client))
             {
                 Print("the client could not start");
@@ -76,6 +84,12 @@ namespace MelnoLin
 
         public bool HandleCommandLineLogion()
         {
+            if (!string.IsNullOrEmpty(mAccessPoint) && !string.IsNullOrEmpty(mTicket))
+            {
+                WindowsClientControl.ExecuteClientCmd(ClientCmd.AccessPoint, mAccessPoint);
+                WindowsClientControl.ExecuteClientCmd(ClientCmd.StartTicketLogin, mTicket);
+                return true;
+            }
             if (string.IsNullOrEmpty(mAccessPoint) || string.IsNullOrEmpty(mUserName) || mPassword == null)
                 return false;
             ClientCtrl.mCmdLineLogin = true;
@@ -93,11 +107,25 @@ namespace MelnoLin
             return true;
         }
 
+        /// <summary>
+        /// Mounts the client drive; the shell, on its own thread as the tray would be, counts the
+        /// client as mounted once the client system is up (Logined).
+        /// </summary>
         public bool StartUIShell()
         {
-            bool mounted = WindowsClientControl.MountClientDefaltDrive(mDriveLetter);
-            Print("signed in as " + ClientCtrl.SessionUserName + " at " + ClientCtrl.AccessPoint + (mounted ? ", drive " + mDriveLetter + ": mounted" : ", drive not mounted"));
-            return mounted;
+            if (!WindowsClientControl.MountClientDefaltDrive(mDriveLetter))
+            {
+                Print("signed in as " + ClientCtrl.SessionUserName + ", the drive could not be mounted");
+                return false;
+            }
+            new Thread(() =>
+            {
+                for (int i = 0; i < 600 && ClientCtrl.ClientShellState != ClientState.Logined; i++)
+                    Thread.Sleep(100);
+                ClientCtrl.ClientShellState = ClientState.Mounted;
+                Print("signed in as " + ClientCtrl.SessionUserName + " at " + ClientCtrl.AccessPoint + ", drive " + mDriveLetter + ": mounted");
+            }) { IsBackground = true, Name = "UIShell" }.Start();
+            return true;
         }
 
         public void StopUIShell(bool Restart)

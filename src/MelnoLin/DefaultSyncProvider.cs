@@ -111,6 +111,7 @@ namespace MelnoLin
                 throw new IOException("[SyncProvider][Mount]" + driveLetter + ":" + root + ", not mapped");
             }
             mDriveLetter = driveLetter;
+            TraceCounter.SetDriveLetter(driveLetter);
             GTrace.TraceI("[SyncProvider][Mount]" + driveLetter + ":" + root + ", done");
         }
 
@@ -121,6 +122,7 @@ namespace MelnoLin
                 GTrace.TraceE("[SyncProvider][Unmount]" + SyncRoot + ", disconnect failed:" + hr.HexString);
             if (mDriveLetter != null)
                 VirtualDisk.DefineDosDevice(2, mDriveLetter + ":", null);
+            TraceCounter.SetDriveLetter(null);
             GTrace.TraceI("[SyncProvider][Unmount]" + mDriveLetter + ":" + SyncRoot + ", done");
             mDriveLetter = null;
         }

@@ -32,8 +32,8 @@ namespace MelnoLin
         /// <summary>
         /// Called when the login result asks for a second factor, before the UI shell is started.
         /// </summary>
-        bool StartSecondAuthLogin(GladPPDefLib.user.LoginResult lr);
-        void OnLoginFailedWith2FAConfig(GladPPDefLib.user.LoginResult lr);
+        bool StartSecondAuthLogin(user.LoginResult lr);
+        void OnLoginFailedWith2FAConfig(user.LoginResult lr);
 
         void OnLoginFailed(GladCoreLib.WOSRESULT wResult);
 
