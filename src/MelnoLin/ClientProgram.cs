@@ -18,7 +18,10 @@ namespace MelnoLin
     /// </summary>
     public class ClientProgram : IWindowsClientInterface
     {
-        private static readonly ManualResetEvent mStopped = new ManualResetEvent(false);
+        // Signals and sign-out ask the main thread to stop the client, so a sign-out's reply is
+        // sent before the control server goes.
+        private static readonly ManualResetEvent mStopRequested = new ManualResetEvent(false);
+        private static bool mForgetLogin = false;
         private readonly string mAccessPoint;
         private readonly string mUserName;
         private readonly string mPassword;
@@ -50,14 +53,15 @@ namespace MelnoLin
             new Thread(() =>
             {
                 Mono.Unix.UnixSignal.WaitAny(new[] { new Mono.Unix.UnixSignal(Mono.Unix.Native.Signum.SIGINT), new Mono.Unix.UnixSignal(Mono.Unix.Native.Signum.SIGTERM) });
-                WindowsClientControl.StopClient(false, false);
+                mStopRequested.Set();
             }) { IsBackground = true, Name = "Signals" }.Start();
             if (!WindowsClientControl.StartClient(client))
             {
                 Print("the client could not start");
                 return 1;
             }
-            mStopped.WaitOne();
+            mStopRequested.WaitOne();
+            WindowsClientControl.StopClient(mForgetLogin, false);
             return 0;
         }
 
@@ -134,8 +138,6 @@ namespace MelnoLin
             Print("stopped");
             if (Restart)
                 WindowsClientControl.StartClient(this);
-            else
-                mStopped.Set();
         }
 
         public bool StartSecondAuthLogin(user.LoginResult lr)
@@ -169,7 +171,8 @@ namespace MelnoLin
 
         public void LogoutClient(bool DeleteToken)
         {
-            WindowsClientControl.StopClient(DeleteToken, false);
+            mForgetLogin = DeleteToken;
+            mStopRequested.Set();
         }
     }
 }
