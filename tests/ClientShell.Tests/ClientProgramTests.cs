@@ -398,7 +398,8 @@ namespace ClientShell.Tests
                 {
                     run.WaitFor(SignedIn(cloud, Ann));
                     int status;
-                    try { run.Post("/clientctrl/signout", "", out status); } catch (System.Net.WebException) { }
+                    Assert.Equal("true", run.Post("/clientctrl/signout", "", out status));
+                    Assert.Equal(200, status);
                     run.WaitFor("[client] stopped");
                     Assert.Equal(0, run.Exit());
                 }
