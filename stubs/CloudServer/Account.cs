@@ -1,3 +1,5 @@
+// Stand-in part: the signed-in user's account data: share-drive letters, own devices and user
+// settings, read from driveletters.json, devices.json and usersettings.json in the data folder.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,3 +1,5 @@
+// Stand-in part: branding values by brand id (branding.json), the UI strings file served at
+// /portal/strings_win.aspx by language, and the icons under icons/ in the data folder.
 using System;
 using System.Collections.Generic;
 using System.IO;

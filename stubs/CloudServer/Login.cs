@@ -1,3 +1,5 @@
+// Stand-in part: password, second-factor, ticket and token logins, with the sessions kept in
+// sessions.json in the data folder.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
