@@ -48,6 +48,7 @@ namespace MelnoLin
         {
             var client = new ClientProgram(Args);
             ClientShell.WinOSCore.TrayMessage += m => Print("tray: " + m);
+            ClientShell.WinOSCore.ClientMessage += (m, w, l) => Print("window message 0x" + m.ToString("X4") + " (" + w + ")");
             // Ctrl-C or a termination request stops the client as a sign-out would, keeping the
             // saved login.
             new Thread(() =>
