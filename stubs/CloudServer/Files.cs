@@ -20,6 +20,7 @@ namespace CloudServer
             public string Path;
             public bool PendingDelete;
             public bool Written;
+            public long End;
         }
 
         private class FeedChange
@@ -92,6 +93,7 @@ namespace CloudServer
                 {
                     fs.Position = (long)r.Body["Offset"];
                     fs.Write(data, 0, data.Length);
+                    h.End = Math.Max(h.End, fs.Position);
                 }
                 h.Written = true;
                 return new { Success = true, Written = data.Length };
@@ -135,7 +137,8 @@ namespace CloudServer
                 var items = Directory.GetFileSystemEntries(full).Select(f => ItemInfo(u, prefix + Path.GetFileName(f))).ToList();
                 return new { Success = true, Path = h.Path, Items = items };
             });
-            // {Handle}: a pending delete happens now; data written makes an update in the feed.
+            // {Handle}: a pending delete happens now; data written through the handle is the file's
+            // new content, which ends where the furthest write ended, and makes an update in the feed.
             FileRoute("/api/file/close", (r, u) =>
             {
                 OpenItem h = Handle(r, u);
@@ -146,7 +149,11 @@ namespace CloudServer
                     AddChange(r, u, "Delete", h.Path, null);
                 }
                 else if (ItemExists(u, h.Path) && h.Written)
+                {
+                    using (var fs = new FileStream(FullPath(u, h.Path), FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
+                        fs.SetLength(h.End);
                     AddChange(r, u, "Update", h.Path, null);
+                }
                 return new { Success = true };
             });
             // {Since}: the user's changes after the change id Since (none for -1), and the newest id.

@@ -158,11 +158,13 @@ static uint32_t convert(const char *path, int from, void **data, uint16_t *size)
         {
             const char *to = f[1 - from];
             char sep = (from == 0) ? '/' : (strchr(to, '/') ? '/' : '\\');
-            size_t n = strlen(to) + strlen(rest) + 1;
-            char *out = malloc(n);
-            snprintf(out, n, "%s%s", to, rest);
-            for (char *p = out + strlen(to); *p; p++)
-                if (*p == '\\' || *p == '/') *p = sep;
+            char *out = malloc(strlen(to) + strlen(rest) + 2), *o = stpcpy(out, to);
+            /* one separator between the two parts, whether or not either brings one */
+            if (*rest && o > out && o[-1] != '\\' && o[-1] != '/') *o++ = sep;
+            for (const char *p = rest; *p; p++)
+                if (*p != '\\' && *p != '/') *o++ = *p;
+                else if (o == out || (o[-1] != '\\' && o[-1] != '/')) *o++ = sep;
+            *o = 0;
             *data = utf8_to_utf16(out, size);
             free(out);
             rc = WR_OK;

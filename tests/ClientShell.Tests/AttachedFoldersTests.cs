@@ -51,6 +51,11 @@ namespace ClientShell.Tests
             Assert.Equal("/Pics", AttachedFolders.GetAttachedFolders().Single().CloudFolder);
             Assert.Null(AttachedFolders.GetCloudPath("/home/ann/Docs/a"));
             Assert.NotEqual(IntPtr.Zero, AttachedFolders.Detach("/home/ann/Nothing"));
+
+            // A folder attached at the cloud root: one separator between the parts either way.
+            WOSSettings.SetString("LocalFoldersEx", "/home/ann/Cloud\t/\t1\t1");
+            Assert.Equal("/Projects/plan.txt", AttachedFolders.GetCloudPath("/home/ann/Cloud/Projects/plan.txt"));
+            Assert.Equal("/home/ann/Cloud/Projects/q3", AttachedFolders.GetLocalPath("/Projects/q3"));
         }
     }
 }

@@ -17,7 +17,7 @@ namespace ClientShell.Tests
     /// </summary>
     public class VirtualDriveTests : IDisposable
     {
-        const uint CreateNew = 1, OpenExisting = 3;
+        const uint CreateNew = 1, CreateAlways = 2, OpenExisting = 3;
 
         [DllImport("ProjectedFSLib.dll", CharSet = CharSet.Unicode)]
         static extern int OsApp_Open(string path, uint disposition, byte directory, out long handle);
@@ -161,6 +161,9 @@ namespace ClientShell.Tests
             Write("/Documents/notes.txt", CreateNew, "first notes");
             Assert.Equal("first notes", CloudText("/Documents/notes.txt"));
             Assert.Contains("notes.txt", List("/Documents"));
+            // Overwritten with less: the cloud holds only what was written.
+            Write("/Documents/notes.txt", CreateAlways, "v2");
+            Assert.Equal("v2", CloudText("/Documents/notes.txt"));
         }
 
         [Fact]
