@@ -116,8 +116,6 @@ namespace MelnoLin
                 return false;
             }
 
-            InitializeClientControl();
-
             InitializeTraceCounters();
 
             if (ClientOSEnv.DotNetOnlyClient == false)
@@ -144,6 +142,9 @@ namespace MelnoLin
                 Trace.WriteLine("[wcctrl]StartClient, failed set instance id");
                 return false;
             }
+
+            // The control server's port is a setting of the profile, known from here on.
+            InitializeClientControl();
 
             ClientDevicesMgr.Initialize();
 
@@ -183,6 +184,7 @@ namespace MelnoLin
             }
 
             ClientShell.DBManager.LoadUserDBConfigure();
+            ClientShell.WinLogEvent.InstallDataSourece(BrandingMgrBase.ProductName);
             StartClientControl();
             ClientDevicesMgr.Start();
 

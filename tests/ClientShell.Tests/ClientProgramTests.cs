@@ -46,6 +46,8 @@ namespace ClientShell.Tests
                 };
                 psi.EnvironmentVariables["MONO_IOMAP"] = "all";
                 psi.EnvironmentVariables["WOS_PROFILE_ROOT"] = profile;
+                // The fallback profile (LocalApplicationData), which a start with a profile leaves alone.
+                psi.EnvironmentVariables["XDG_DATA_HOME"] = profile + "-appdata";
                 mProc = new Process { StartInfo = psi };
                 DataReceivedEventHandler take = (s, e) => { if (e.Data != null) lock (mLines) { mLines.Add(e.Data); Monitor.PulseAll(mLines); } };
                 mProc.OutputDataReceived += take;
@@ -405,6 +407,33 @@ namespace ClientShell.Tests
                 }
                 WOSSystemInfo.mClientProfileRoot = profile;
                 Assert.Null(WOSSecurity.GetSavedLoginToken());
+            }
+        }
+
+        [Fact]
+        public void TheControlServerTakesThePortOfTheProfilesSettingsAndTheFallbackProfileStaysUntouched()
+        {
+            using (var cloud = new Cloud())
+            using (var run = new Run(NewProfile(), Login(cloud, Ann, AnnPassword)))
+            {
+                Assert.EndsWith(":" + WOSSettings.GetString("LocalWebServerPort"), run.WaitFor("control server on"));
+                run.WaitFor(SignedIn(cloud, Ann));
+                run.Post("/clientctrl/status", "", 200);
+                Assert.False(Directory.Exists(run.Profile + "-appdata"));
+            }
+        }
+
+        [Fact]
+        public void ALoggedEventGoesToTheBrandedEventLog()
+        {
+            using (var cloud = new Cloud())
+            using (var run = new Run(NewProfile(), Login(cloud, Ann, AnnPassword)))
+            {
+                run.WaitFor(SignedIn(cloud, Ann));
+                string text = "hello " + Guid.NewGuid();
+                run.Post("/clientctrl/logevent", text + "\n4", 200);
+                using (var log = new EventLog("Harbor Drive Events"))
+                    Assert.Contains(log.Entries.Cast<EventLogEntry>(), e => e.Message == text && e.Source == "Harbor Drive Cloud Server Agent");
             }
         }
 
