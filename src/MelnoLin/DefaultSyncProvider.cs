@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -13,9 +14,10 @@ namespace MelnoLin
     /// The client's Cloud Filter provider: a sync root folder in the user's profile that shows the
     /// cloud as placeholders. A folder is filled from the cloud listing when it is first listed,
     /// and a file gets its bytes when it is first opened. The identity of a placeholder is its
-    /// cloud path.
+    /// cloud path. While mounted, each cloud change refreshes the folders it touches that the
+    /// drive already holds.
     /// </summary>
-    public class DefaultSyncProvider : ISyncProviderInterface
+    public class DefaultSyncProvider : ISyncProviderInterface, FileSystemChangeSubscriberInterface
     {
         [DllImport("cldapi.dll", SetLastError = true)]
         static extern HRESULT CfCreatePlaceholders([MarshalAs(UnmanagedType.LPWStr)] string BaseDirectoryPath,
@@ -113,6 +115,32 @@ namespace MelnoLin
             mDriveLetter = driveLetter;
             TraceCounter.SetDriveLetter(driveLetter);
             GTrace.TraceI("[SyncProvider][Mount]" + driveLetter + ":" + root + ", done");
+            // Folders listed in an earlier session may have changed while signed out.
+            foreach (string folder in new[] { root }.Concat(Directory.GetDirectories(root, "*", SearchOption.AllDirectories)))
+                if (IsHeld(folder))
+                    WindowsClientControl.ForceRefresh(CloudPathOf(folder));
+            FileChangeManager.Subscribe(this);
+        }
+
+        /// <summary>
+        /// Refreshes the folder of each changed item, and a renamed item's old folder, where the
+        /// drive holds that folder; one never listed is left to its first listing.
+        /// </summary>
+        public void OnChanges(List<FileChangeEntry> changes)
+        {
+            if (mDriveLetter == null)
+                return;
+            foreach (string folder in changes.SelectMany(c => new[] { c.FullPath, c.OldPath }).Where(p => p != null).Select(CloudPath.GetContainer).Distinct())
+                if (IsHeld(LocalPathOf(folder)))
+                    WindowsClientControl.ForceRefresh(folder);
+        }
+
+        /// <summary>
+        /// The local folder is there and already filled from the cloud.
+        /// </summary>
+        bool IsHeld(string localFolder)
+        {
+            return Directory.Exists(localFolder) && !mEngine.GetPlaceholderState(localFolder).HasFlag(CF_PLACEHOLDER_STATE.CF_PLACEHOLDER_STATE_PARTIAL);
         }
 
         public void Unmount()

@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using GladCoreLib;
+using user;
+using Xunit;
 
 namespace ClientShell.Tests
 {
@@ -23,6 +26,28 @@ namespace ClientShell.Tests
         public void Dispose()
         {
             Server.Stop();
+        }
+
+        public class HandleReply : Result
+        {
+            public string Handle { get; set; }
+        }
+
+        /// <summary>
+        /// A change made on the cloud by another session (its token): open (or create) the item,
+        /// apply the call, close it.
+        /// </summary>
+        public void Change(string token, string open, string path, string api = null, object body = null)
+        {
+            HandleReply r = NamespaceAPIBase.Call<HandleReply>(AccessPoint, open, new { Path = path, IsDir = false, ReadOnly = false }, token);
+            Assert.True(r.Success, r.Reason);
+            if (api != null)
+            {
+                var b = Newtonsoft.Json.Linq.JObject.FromObject(body);
+                b["Handle"] = r.Handle;
+                Assert.True(NamespaceAPIBase.Call<Result>(AccessPoint, api, b, token).Success);
+            }
+            Assert.True(NamespaceAPIBase.Call<Result>(AccessPoint, "/api/file/close", new { Handle = r.Handle }, token).Success);
         }
 
         static string SourceRoot()

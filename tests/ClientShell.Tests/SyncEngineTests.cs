@@ -237,6 +237,32 @@ namespace ClientShell.Tests
         }
 
         [Fact]
+        public void ChangesFromAnotherSessionRefreshTheFoldersTheDriveHolds()
+        {
+            string other = NamespaceAPIBase.mSessionToken;
+            Assert.True(NamespaceAPI.LoginToCloud(mCloud.AccessPoint, "ann@example.com", "ann-secret-1").Success);
+            MountAndListDocuments();
+            Assert.Equal(0, CfStandInListFolder(Local("/Projects")));
+            byte[] plan = Encoding.UTF8.GetBytes("the plan, longer now");
+            mCloud.Change(other, "/api/file/create", "/Documents/from-web.txt");
+            mCloud.Change(other, "/api/file/open", "/Projects/plan.txt", "/api/file/write", new { Offset = 0L, Data = plan });
+            mCloud.Change(other, "/api/file/open", "/Documents/welcome.txt", "/api/file/rename", new { Path = "/Projects/welcome.txt", Replace = false });
+
+            VirtualDriveTests.Until(() => File.Exists(Local("/Projects/welcome.txt")) && !File.Exists(Local("/Documents/welcome.txt")));
+            Assert.Equal(0, CfStandInListFolder(Local("/Documents")));
+            Assert.True(File.Exists(Local("/Documents/from-web.txt")));
+            uint transfers;
+            Assert.Equal(0, CfStandInOpenFile(Local("/Projects/plan.txt"), out transfers));
+            Assert.Equal(plan, File.ReadAllBytes(Local("/Projects/plan.txt")));
+
+            // A change while signed out shows once the drive is mounted again.
+            SyncEngine.UnMountClientDrive();
+            PutInCloud("/Documents/later.bin", 50);
+            Assert.True(SyncEngine.MountClientDefaltDrive("Q"));
+            Assert.True(File.Exists(Local("/Documents/later.bin")));
+        }
+
+        [Fact]
         public async Task RegisterSyncProviderExRegistersAnExistingRootOnly()
         {
             var provider = new DefaultSyncProvider(mEngine);

@@ -95,34 +95,20 @@ namespace ClientShell.Tests
             return File.Exists(full) ? File.ReadAllText(full) : null;
         }
 
-        class HandleReply : Result
-        {
-            public string Handle { get; set; }
-        }
-
         /// <summary>
-        /// A change made on the cloud by the other device: open (or create) the item, apply the
-        /// call, close it.
+        /// A change made on the cloud by the other device.
         /// </summary>
         void OnCloud(string open, string path, string api = null, object body = null)
         {
-            HandleReply r = NamespaceAPIBase.Call<HandleReply>(mCloud.AccessPoint, open, new { Path = path, IsDir = false, ReadOnly = false }, mDevice);
-            Assert.True(r.Success, r.Reason);
-            if (api != null)
-            {
-                var b = Newtonsoft.Json.Linq.JObject.FromObject(body);
-                b["Handle"] = r.Handle;
-                Assert.True(NamespaceAPIBase.Call<Result>(mCloud.AccessPoint, api, b, mDevice).Success);
-            }
-            Assert.True(NamespaceAPIBase.Call<Result>(mCloud.AccessPoint, "/api/file/close", new { Handle = r.Handle }, mDevice).Success);
+            mCloud.Change(mDevice, open, path, api, body);
         }
 
         void CloudWrite(string path, string text)
         {
-            OnCloud("/api/file/open", path, "/api/file/write", new { Offset = 0L, Data = Encoding.UTF8.GetBytes(text) });
+            mCloud.Change(mDevice, "/api/file/open", path, "/api/file/write", new { Offset = 0L, Data = Encoding.UTF8.GetBytes(text) });
         }
 
-        static void Until(Func<bool> done)
+        internal static void Until(Func<bool> done)
         {
             for (int i = 0; i < 150 && !done(); i++)
                 Thread.Sleep(100);
@@ -140,7 +126,7 @@ namespace ClientShell.Tests
             File.WriteAllText(Path.Combine(files, "apple.txt"), "a");
             // Being deleted: the other device holds it open, marked for delete.
             File.WriteAllText(Path.Combine(files, "old.txt"), "o");
-            HandleReply h = NamespaceAPIBase.Call<HandleReply>(mCloud.AccessPoint, "/api/file/open", new { Path = "/old.txt" }, mDevice);
+            var h = NamespaceAPIBase.Call<Cloud.HandleReply>(mCloud.AccessPoint, "/api/file/open", new { Path = "/old.txt" }, mDevice);
             Assert.True(NamespaceAPIBase.Call<Result>(mCloud.AccessPoint, "/api/file/delete", new { Handle = h.Handle, Delete = true }, mDevice).Success);
 
             Assert.Equal(new[] { "apple.txt", "Documents\\", "Projects\\", "Zebra.txt" }, List("/"));
