@@ -645,6 +645,53 @@ DataSize);
         }
 
         /// <summary>
+        /// Puts the live figures of a task that this process runs in the view, in its entry (added
+        /// when missing), as the native engine does for its own tasks.
+        /// </summary>
+        public unsafe static void SetSTaskInfo(string TaskId, int TotalSub, int Running, int Failed, int Processed,
+            long TaskSize, long RunningTaskSize, long ProcessedSize, int Speed)
+        {
+            Guid Id;
+            if (mTaskInfo == null || !Guid.TryParse(TaskId, out Id)) return;
+            byte[] IdBytes = Id.ToByteArray();
+            lock (mMMF)
+            {
+                uint i = 0, Count = Math.Min(mTaskInfo->Count, (uint)mMaxRunningTask);
+                while (i < Count && !EqualGuid(IdBytes, mTasks[i].TaskId)) i++;
+                if (i == mMaxRunningTask) return;
+                SCHEDULEDTASKSTATUS* Task = mTasks + i;
+                if (i == Count)
+                {
+                    Marshal.Copy(IdBytes, 0, (IntPtr)Task->TaskId, 16);
+                    mTaskInfo->Count = Count + 1;
+                }
+                Task->TotalSub = TotalSub;
+                Task->Running = Running;
+                Task->Failed = Failed;
+                Task->Processed = Processed;
+                Task->TaskSize = (ulong)TaskSize;
+                Task->RunningTaskSize = (ulong)RunningTaskSize;
+                Task->ProcessedSize = (ulong)ProcessedSize;
+                Task->Speed = (uint)Speed;
+                Task->LastTick = (uint)Environment.TickCount;
+            }
+        }
+
+        /// <summary>
+        /// Takes a task's entry out of the view; the last entry fills its place.
+        /// </summary>
+        public unsafe static void RemoveSTaskInfo(string TaskId)
+        {
+            Guid Id;
+            if (mTaskInfo == null || !Guid.TryParse(TaskId, out Id)) return;
+            byte[] IdBytes = Id.ToByteArray();
+            lock (mMMF)
+                for (uint i = Math.Min(mTaskInfo->Count, (uint)mMaxRunningTask); i-- > 0; )
+                    if (EqualGuid(IdBytes, mTasks[i].TaskId))
+                        mTasks[i] = mTasks[mTaskInfo->Count = Math.Min(mTaskInfo->Count, (uint)mMaxRunningTask) - 1];
+        }
+
+        /// <summary>
         /// Asks the native engine to refresh the view often, while the console watches a task.
         /// </summary>
         public unsafe static void EnableQuickTaskTrack(bool Enable)
@@ -746,6 +793,46 @@ DataSize);
             }
             return List;
         }
+
+        /// <summary>
+        /// Shows the subtask that a task of this process (the owner) runs now: in the owner's entry,
+        /// added when missing, as the native engine does for its own subtasks.
+        /// </summary>
+        public unsafe static void SetRunningTask(string OwnerId, string TaskId, string Name, string Target, ulong TotalProgress, ulong Progress)
+        {
+            Guid Owner, Id;
+            if (mTaskInfo == null || !Guid.TryParse(OwnerId, out Owner) || !Guid.TryParse(TaskId, out Id)) return;
+            byte[] OwnerBytes = Owner.ToByteArray();
+            lock (mMMF)
+            {
+                uint i = 0, Count = Math.Min(mTaskInfo->Count, (uint)mMaxRunningTask);
+                while (i < Count && !EqualGuid(OwnerBytes, mTasks[i].OwnerId)) i++;
+                if (i == mMaxRunningTask) return;
+                RUNNINGTASKSTATUS* Task = mTasks + i;
+                if (i == Count) mTaskInfo->Count = Count + 1;
+                Marshal.Copy(OwnerBytes, 0, (IntPtr)Task->OwnerId, 16);
+                Marshal.Copy(Id.ToByteArray(), 0, (IntPtr)Task->TaskId, 16);
+                SetUTF8String(Task->TaskName, 64, Name);
+                SetUTF8String(Task->TaskTarget, 252, Target);
+                SetUTF8String(Task->Desc, 256, "");
+                Task->TotalProgress = TotalProgress;
+                Task->Progress = Progress;
+            }
+        }
+
+        /// <summary>
+        /// Takes the owner's entries out of the view; the last entry fills each place.
+        /// </summary>
+        public unsafe static void RemoveRunningTasks(string OwnerId)
+        {
+            Guid Owner;
+            if (mTaskInfo == null || !Guid.TryParse(OwnerId, out Owner)) return;
+            byte[] OwnerBytes = Owner.ToByteArray();
+            lock (mMMF)
+                for (uint i = Math.Min(mTaskInfo->Count, (uint)mMaxRunningTask); i-- > 0; )
+                    if (EqualGuid(OwnerBytes, mTasks[i].OwnerId))
+                        mTasks[i] = mTasks[mTaskInfo->Count = Math.Min(mTaskInfo->Count, (uint)mMaxRunningTask) - 1];
+        }
     }
 
     /// <summary>
@@ -781,6 +868,17 @@ DataSize);
                 System.Diagnostics.Trace.WriteLine("[GetUTF8String] excep:" + excep.Message);
             }
             return null;
+        }
+
+        /// <summary>
+        /// Writes the string's UTF-8 bytes, cut to Max - 1, and a zero byte.
+        /// </summary>
+        public unsafe static void SetUTF8String(byte* s, int Max, string Value)
+        {
+            byte[] B = Encoding.UTF8.GetBytes(Value ?? "");
+            int Count = Math.Min(B.Length, Max - 1);
+            Marshal.Copy(B, 0, (IntPtr)s, Count);
+            s[Count] = 0;
         }
 
         /// <summary>

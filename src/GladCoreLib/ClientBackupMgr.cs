@@ -507,6 +507,11 @@ namespace GladCoreLib
                 made.Add(folder);
 
                 string start = Now();
+                // The next run is one interval after this one was due; a set overdue by more than
+                // an interval, or started before it was due, goes on from now.
+                DateTime next;
+                if (!ParseTime(set.NextRun, out next) || next > DateTime.UtcNow || next.AddMinutes(set.IntervalMinutes) <= DateTime.UtcNow)
+                    next = DateTime.UtcNow;
                 SubTaskMgr.DeleteSubTasks(SetId);
                 foreach (string target in set.TargetFolders)
                 {
@@ -532,7 +537,7 @@ namespace GladCoreLib
                 };
                 Exec(AuditDB(SetId), "INSERT INTO TaskRuns (TaskId, Snapshot, StartTime, EndTime, Total, Done, Failed) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6)",
                     SetId, Snapshot, run.StartTime, run.EndTime, run.Total, run.Done, run.Failed);
-                TaskScheduler.SetNextRun(SetId, set.IntervalMinutes > 0 ? DateTime.UtcNow.AddMinutes(set.IntervalMinutes).ToString("o") : "");
+                TaskScheduler.SetNextRun(SetId, set.IntervalMinutes > 0 ? next.AddMinutes(set.IntervalMinutes).ToString("o") : "");
                 GTrace.TraceI("[Backup][run]" + folder + "," + run.Done + "/" + run.Total);
                 return Reply(run);
             }
@@ -540,14 +545,22 @@ namespace GladCoreLib
 
         /// <summary>
         /// Runs each pending subtask of the task through Work, which gives null when the item is
-        /// done and else why it failed; each ends Done or Failed with an audit entry. Gives the
-        /// counts by state.
+        /// done and else why it failed; each ends Done or Failed with an audit entry. While it runs,
+        /// the task's figures and the subtask being copied are in the engine's shared views. Gives
+        /// the counts by state.
         /// </summary>
         static int[] RunSubTasks(string TaskId, Func<SubTask, string> Work)
         {
-            foreach (SubTask st in SubTaskMgr.GetPendingTasks(TaskId))
+            List<SubTask> pending = SubTaskMgr.GetPendingTasks(TaskId);
+            long size = pending.Sum(st => st.Size), copied = 0;
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            foreach (SubTask st in pending)
             {
                 SubTaskMgr.SetSubTaskState(TaskId, st.Index, SubTaskState.Running, "");
+                int[] n = SubTaskMgr.CountByState(TaskId);
+                RunningScheduledTask.SetSTaskInfo(TaskId, n.Sum(), n[(int)SubTaskState.Running], n[(int)SubTaskState.Failed], n[(int)SubTaskState.Done],
+                    size, st.Size, copied, (int)(copied / Math.Max(1, clock.Elapsed.TotalSeconds)));
+                TaskScoreBoard.SetRunningTask(TaskId, Guid.NewGuid().ToString(), Path.GetFileName(st.Name), st.Name, (ulong)st.Size, 0);
                 string reason;
                 try
                 {
@@ -561,7 +574,10 @@ namespace GladCoreLib
                 Exec(AuditDB(TaskId), "INSERT INTO TaskAudit (TaskId, AuditTime, Name, Action, Result, Reason) VALUES (@p0, @p1, @p2, @p3, @p4, @p5)",
                     TaskId, Now(), st.Name, st.Action, reason == null ? "Done" : "Failed", reason ?? "");
                 if (reason != null) GTrace.TraceE("[Backup][item]" + TaskId + "," + st.Name + ":" + reason);
+                copied += st.Size;
             }
+            RunningScheduledTask.RemoveSTaskInfo(TaskId);
+            TaskScoreBoard.RemoveRunningTasks(TaskId);
             return SubTaskMgr.CountByState(TaskId);
         }
 

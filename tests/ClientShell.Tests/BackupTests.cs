@@ -176,23 +176,55 @@ namespace ClientShell.Tests
         public void APausedSetDoesNotRunOnScheduleAndRunsAgainWhenResumed()
         {
             string id = AddSet("Docs");
+            Func<DateTime> next = () => DateTime.Parse((string)Call("getbackupschedule", new { BackupSetId = id })["NextRun"]).ToUniversalTime();
+            DateTime due = DateTime.UtcNow.AddMinutes(-5);
             Call("pausebackupset", new { BackupSetId = id });
-            Call("saveschedulesetting", new { BackupSetId = id, IntervalMinutes = 60, NextRun = DateTime.UtcNow.AddMinutes(-5).ToString("o") });
+            Call("saveschedulesetting", new { BackupSetId = id, IntervalMinutes = 60, NextRun = due.ToString("o") });
             ClientBackupMgr.RunDueBackupSets();
             Assert.Empty(Call("getbackuptaskruns", new { BackupSetId = id }));
 
             Call("resumebackupset", new { BackupSetId = id });
             ClientBackupMgr.RunDueBackupSets();
             Assert.Single(Call("getbackuptaskruns", new { BackupSetId = id }));
-            DateTime next = DateTime.Parse((string)Call("getbackupschedule", new { BackupSetId = id })["NextRun"]).ToUniversalTime();
-            Assert.InRange(next, DateTime.UtcNow.AddMinutes(59), DateTime.UtcNow.AddMinutes(61));
+            // The next run is one interval after this one was due.
+            Assert.Equal(due.AddMinutes(60).ToString("s"), next().ToString("s"));
             Assert.Equal(0, ClientBackupMgr.RunDueBackupSets());
+
+            // Overdue by more than an interval: one run, then an interval from now.
+            Call("saveschedulesetting", new { BackupSetId = id, IntervalMinutes = 60, NextRun = DateTime.UtcNow.AddMinutes(-150).ToString("o") });
+            Assert.Equal(1, ClientBackupMgr.RunDueBackupSets());
+            Assert.InRange(next(), DateTime.UtcNow.AddMinutes(59), DateTime.UtcNow.AddMinutes(61));
 
             // The scheduler's own start-now makes the set due.
             LocalWebServerTests.Post("/clientctrl/forcestart", id, out int status);
             Assert.Equal(200, status);
             ClientBackupMgr.RunDueBackupSets();
-            Assert.Equal(2, Call("getbackuptaskruns", new { BackupSetId = id }).Count());
+            Assert.Equal(3, Call("getbackuptaskruns", new { BackupSetId = id }).Count());
+        }
+
+        [Fact]
+        public void ARunningSetShowsItsFiguresAndTheSubtaskBeingCopied()
+        {
+            Assert.True(RunningScheduledTask.Initialize() && TaskScoreBoard.Initialize());
+            string many = Directory.CreateDirectory(Path.Combine(mRoot, "many")).FullName;
+            for (int i = 0; i < 80; i++) File.WriteAllText(Path.Combine(many, i + ".txt"), new string('m', 1000));
+            string id = (string)Call("addbackupset", new { Name = "Many", TargetFolders = new[] { many } })["BackupSetId"];
+            var run = System.Threading.Tasks.Task.Run(() => Call("forcestartbackupset", new { BackupSetId = id }));
+            JToken info = null, running = null;
+            while (!run.IsCompleted && (info == null || (int)info["TotalSub"] != 80 || !running.Any()))
+            {
+                info = Call("getstaskinfoex1", id);
+                running = Call("runningsubtasks", id);
+            }
+            Assert.Equal(1, (int)info["Running"]);
+            Assert.Equal(80000, (long)info["TotalSize"]);
+            Assert.Equal(id, (string)running.Single()["OwnerId"]);
+            Assert.Equal(1000, (long)running.Single()["TotalProgress"]);
+            Assert.StartsWith(many, (string)running.Single()["Target"]);
+
+            Assert.Equal(80, (int)run.Result["Done"]);
+            Assert.Equal(0, (int)Call("getstaskinfoex1", id)["TotalSub"]);
+            Assert.Empty(Call("runningsubtasks", id));
         }
 
         [Fact]
