@@ -686,9 +686,13 @@ DataSize);
             if (mTaskInfo == null || !Guid.TryParse(TaskId, out Id)) return;
             byte[] IdBytes = Id.ToByteArray();
             lock (mMMF)
-                for (uint i = Math.Min(mTaskInfo->Count, (uint)mMaxRunningTask); i-- > 0; )
+            {
+                uint Count = Math.Min(mTaskInfo->Count, (uint)mMaxRunningTask);
+                for (uint i = Count; i-- > 0; )
                     if (EqualGuid(IdBytes, mTasks[i].TaskId))
-                        mTasks[i] = mTasks[mTaskInfo->Count = Math.Min(mTaskInfo->Count, (uint)mMaxRunningTask) - 1];
+                        mTasks[i] = mTasks[--Count];
+                mTaskInfo->Count = Count;
+            }
         }
 
         /// <summary>
@@ -829,9 +833,13 @@ DataSize);
             if (mTaskInfo == null || !Guid.TryParse(OwnerId, out Owner)) return;
             byte[] OwnerBytes = Owner.ToByteArray();
             lock (mMMF)
-                for (uint i = Math.Min(mTaskInfo->Count, (uint)mMaxRunningTask); i-- > 0; )
+            {
+                uint Count = Math.Min(mTaskInfo->Count, (uint)mMaxRunningTask);
+                for (uint i = Count; i-- > 0; )
                     if (EqualGuid(OwnerBytes, mTasks[i].OwnerId))
-                        mTasks[i] = mTasks[mTaskInfo->Count = Math.Min(mTaskInfo->Count, (uint)mMaxRunningTask) - 1];
+                        mTasks[i] = mTasks[--Count];
+                mTaskInfo->Count = Count;
+            }
         }
     }
 
