@@ -507,11 +507,12 @@ namespace GladCoreLib
                 made.Add(folder);
 
                 string start = Now();
-                // The next run is one interval after this one was due; a set overdue by more than
-                // an interval, or started before it was due, goes on from now.
-                DateTime next;
-                if (!ParseTime(set.NextRun, out next) || next > DateTime.UtcNow || next.AddMinutes(set.IntervalMinutes) <= DateTime.UtcNow)
-                    next = DateTime.UtcNow;
+                // The next run is the first one on the set's timeline (its due time plus whole
+                // intervals) that is later than now, missed runs skipped; a set started before it
+                // was due goes on from now.
+                DateTime next, now = DateTime.UtcNow;
+                if (!ParseTime(set.NextRun, out next) || next > now) next = now;
+                else if (set.IntervalMinutes > 0) next = next.AddMinutes(Math.Floor((now - next).TotalMinutes / set.IntervalMinutes) * set.IntervalMinutes);
                 SubTaskMgr.DeleteSubTasks(SetId);
                 foreach (string target in set.TargetFolders)
                 {

@@ -190,10 +190,11 @@ namespace ClientShell.Tests
             Assert.Equal(due.AddMinutes(60).ToString("s"), next().ToString("s"));
             Assert.Equal(0, ClientBackupMgr.RunDueBackupSets());
 
-            // Overdue by more than an interval: one run, then an interval from now.
-            Call("saveschedulesetting", new { BackupSetId = id, IntervalMinutes = 60, NextRun = DateTime.UtcNow.AddMinutes(-150).ToString("o") });
+            // Overdue by several intervals: one run, then the next on its own timeline.
+            due = DateTime.UtcNow.AddMinutes(-150);
+            Call("saveschedulesetting", new { BackupSetId = id, IntervalMinutes = 60, NextRun = due.ToString("o") });
             Assert.Equal(1, ClientBackupMgr.RunDueBackupSets());
-            Assert.InRange(next(), DateTime.UtcNow.AddMinutes(59), DateTime.UtcNow.AddMinutes(61));
+            Assert.Equal(due.AddMinutes(180).ToString("s"), next().ToString("s"));
 
             // The scheduler's own start-now makes the set due.
             LocalWebServerTests.Post("/clientctrl/forcestart", id, out int status);
