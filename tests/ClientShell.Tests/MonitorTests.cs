@@ -55,8 +55,8 @@ namespace ClientShell.Tests
             try
             {
                 SetMountPoint("_LabelFromReg", "Local Disk");
-                Assert.True(WaitFor(() => "Harbor Drive".Equals(BrandingTests.Value(MountPoint, "_LabelFromReg"))));
-                Assert.Equal("Harbor Drive", BrandingTests.Value(MountPoint, "_LabelFromDesktopINI"));
+                Assert.True(WaitFor(() => "Harbor Drive".Equals(BrandingTests.Value(MountPoint, "_LabelFromReg"))
+                    && "Harbor Drive".Equals(BrandingTests.Value(MountPoint, "_LabelFromDesktopINI"))));
             }
             finally
             {
