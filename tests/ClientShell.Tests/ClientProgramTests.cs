@@ -170,17 +170,6 @@ namespace ClientShell.Tests
             File.WriteAllText(path, all.ToString());
         }
 
-        static bool WaitFor(Func<bool> done, int ms = 5000)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!done())
-            {
-                if (clock.ElapsedMilliseconds > ms) return false;
-                Thread.Sleep(100);
-            }
-            return true;
-        }
-
         [Fact]
         public void CommandLineLoginSignsInAndAWrongPasswordExitsWith99()
         {
@@ -195,7 +184,7 @@ namespace ClientShell.Tests
                 Assert.Equal(99, bad.Exit());
                 Assert.DoesNotContain("signed in", bad.Output);
                 // Share drives are off: no drive is hidden.
-                Assert.True(WaitFor(() => 0.Equals(UserValue(PoliciesKey, "NoDrives"))));
+                Assert.True(MonitorTests.WaitFor(() => 0.Equals(UserValue(PoliciesKey, "NoDrives"))));
                 Assert.Equal(0, good.Stop());
                 good.WaitFor("[client] stopped");
             }
@@ -284,7 +273,7 @@ namespace ClientShell.Tests
                 server.Start(port);
                 try
                 {
-                    Assert.True(WaitFor(() => saves() > saved, 25000), run.Output);
+                    Assert.True(MonitorTests.WaitFor(() => saves() > saved, 25000), run.Output);
                 }
                 finally
                 {
@@ -338,7 +327,7 @@ namespace ClientShell.Tests
             using (var run = new Run(NewProfile("MountShareDrive", "1", "HideHomeDrive", "1"), Login(cloud, Ann, AnnPassword, "--drive", "H")))
             {
                 run.WaitFor(SignedIn(cloud, Ann, "H"));
-                Assert.True(WaitFor(() => (1 << 7).Equals(UserValue(PoliciesKey, "NoDrives"))), "home drive H not hidden");
+                Assert.True(MonitorTests.WaitFor(() => (1 << 7).Equals(UserValue(PoliciesKey, "NoDrives"))), "home drive H not hidden");
                 Assert.Equal(@"H:\Projects", UserValue(ShareDriveKey, "P"));
                 Assert.Equal(@"H:\Shared", UserValue(ShareDriveKey, "S"));
                 Assert.Equal(@"\\files\projects", UserValue(@"Software\Microsoft\Windows\CurrentVersion\Explorer\MountPoints2\P", "_LabelFromReg"));
@@ -347,7 +336,7 @@ namespace ClientShell.Tests
                     Assert.False(string.IsNullOrEmpty((string)UserValue(@"SoftWare\Classes\Applications\explorer.exe\Drives\" + letter + @"\DefaultIcon", null)));
 
                 Assert.Equal(0, run.Stop());
-                Assert.True(WaitFor(() => UserValue(ShareDriveKey, "P") == null && UserValue(ShareDriveKey, "S") == null), "share drives left");
+                Assert.True(MonitorTests.WaitFor(() => UserValue(ShareDriveKey, "P") == null && UserValue(ShareDriveKey, "S") == null), "share drives left");
             }
         }
 

@@ -148,7 +148,7 @@ namespace ClientShell.Tests
             }
         }
 
-        static bool WaitFor(Func<bool> done, int ms = 5000)
+        internal static bool WaitFor(Func<bool> done, int ms = 5000)
         {
             var clock = Stopwatch.StartNew();
             while (!done())
