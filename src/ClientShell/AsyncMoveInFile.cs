@@ -27,8 +27,8 @@ namespace ClientShell
 
         public void DoWork()
         {
-            // Polls once a second until the projected item is fully on disk. There is no retry
-            // limit, so an item that never reaches the full state keeps this worker looping.
+            // Polls once a second until the projected item is fully on disk, or until its state
+            // can no longer be read (the item was deleted or renamed meanwhile).
             while(true)
             {         
                 try
@@ -40,9 +40,7 @@ namespace ClientShell
                     if (hr.Failed)
                     {
                         GTrace.TraceE("[VDisk][AyncMoveIn]" + mLocalFilePath + ", failed to get state:" + hr.HexString);
-                        // A failed state query is retried on the next pass rather than ending the
-                        // work item.
-                        continue;
+                        return;
                     }else
                         GTrace.TraceI("[VDisk][AyncMoveIn]" + mLocalFilePath + ", state:" + st);
 

@@ -684,8 +684,10 @@ namespace ClientShell
 
             // Icon values are cleared only when the matching entry was absent. When the entry is
             // present but its download fails, the old icon bytes remain.
-            if (!HasDrv)
+            if (!HasDrv) {
                 AddGladBrandingSetting(213, null);
+                AddGladBrandingSetting(813, null);
+            }
 
             if (!HasApp) {
                 AddGladBrandingSetting(214, null);

@@ -121,7 +121,7 @@ namespace ClientShell
                 // connection string is set anyway; a failure only shows up later, when a store is
                 // opened.
                 if (!psqlDB.DatabaseExists(UserDBName))
-                    psqlDB.ExecuteCmdWithExcep("create database " + UserDBName);
+                    psqlDB.ExecuteCmdWithExcep("create database \"" + UserDBName + "\"");
             }
             catch (Exception)
             {

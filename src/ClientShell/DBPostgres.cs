@@ -302,10 +302,11 @@ namespace ClientShell
         {
             try
             {
-                // TableName is joined into the SQL text unescaped, so it must come from the
-                // program and never from user input. Any failure gives false.
-                using (DbCommand cmd = CreateDBCmd("SHOW COLUMNS  FROM " + TableName + " LIKE @ColName"))
+                // Unquoted names are folded to lower case, as in TableExists. Any failure gives
+                // false.
+                using (DbCommand cmd = CreateDBCmd("SELECT column_name FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME=@TableName AND COLUMN_NAME ILIKE @ColName"))
                 {
+                    AddParameter(cmd, "@TableName", TableName.ToLower());
                     AddParameter(cmd, "@ColName", ColName);
                     DataTable dt = GetData(cmd);
                     if (dt.Rows.Count > 0)
@@ -326,10 +327,11 @@ namespace ClientShell
             try
             {
                 // Tries the index query first, then the constraint query. Either query finding a
-                // row counts as the index existing. TableName is joined into the SQL unescaped.
-                using (DbCommand cmd = CreateDBCmd("SHOW INDEX FROM " + TableName + " where Key_name=@IndexName"))
+                // row counts as the index existing. Unquoted names are folded to lower case.
+                using (DbCommand cmd = CreateDBCmd("SELECT indexname FROM pg_indexes WHERE tablename=@TableName AND indexname=@IndexName"))
                 {
-                    AddParameter(cmd, "@IndexName", IndexName);
+                    AddParameter(cmd, "@TableName", TableName.ToLower());
+                    AddParameter(cmd, "@IndexName", IndexName.ToLower());
                     DataTable dt = GetData(cmd);
                     if (dt.Rows.Count > 0)
                     {
@@ -337,9 +339,10 @@ namespace ClientShell
                         return true;
                     }
                 }
-                using (DbCommand cmd = CreateDBCmd("SHOW CONSTRAINT FROM " + TableName + " where Key_name=@IndexName"))
+                using (DbCommand cmd = CreateDBCmd("SELECT constraint_name FROM INFORMATION_SCHEMA.TABLE_CONSTRAINTS WHERE TABLE_NAME=@TableName AND CONSTRAINT_NAME=@IndexName"))
                 {
-                    AddParameter(cmd, "@IndexName", IndexName);
+                    AddParameter(cmd, "@TableName", TableName.ToLower());
+                    AddParameter(cmd, "@IndexName", IndexName.ToLower());
                     DataTable dt = GetData(cmd);
                     if (dt.Rows.Count > 0)
                     {

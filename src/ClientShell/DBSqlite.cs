@@ -152,8 +152,8 @@ namespace ClientShell
 
                 SqliteCommand mycmd = (SqliteCommand)cmd;
 
-                // Copies the reader into a DataTable by hand, giving each column the type the
-                // reader reports.
+                // Copies the reader into a DataTable by hand. SQLite types each value, not each
+                // column, so the columns take any type and each value keeps the reader's own.
                 using (SqliteDataReader sr = mycmd.ExecuteReader())
                 {
                     DataTable dataTable = new DataTable();
@@ -161,10 +161,7 @@ namespace ClientShell
                     for (int i = 0; i < fieldCount; i++)
                     {
                         DataColumn column = new DataColumn();
-                        // The column type comes from the declared or first-value type that SQLite
-                        // reports. A later row holding a value of another storage class can fail
-                        // when ItemArray is set.
-                        column.DataType = sr.GetFieldType(i);
+                        column.DataType = typeof(object);
                         column.ColumnName = sr.GetName(i);
                         dataTable.Columns.Add(column);
                     }

@@ -196,8 +196,7 @@ namespace ClientShell
             GTrace.TraceI("[VDisk][def][ensureplaceholder]" + localPath + "," + state);
             if (!state.HasFlag(PRJ_FILE_STATE.PRJ_FILE_STATE_PLACEHOLDER))
             {
-                // A new GUID is generated for every directory that gets marked.
-                Guid guid = Guid.NewGuid();
+                Guid guid = mInstanceId;
                 hr=VirtualDisk.PrjMarkDirectoryAsPlaceholder(mRootPath, localPath, IntPtr.Zero, ref guid);
                 if (hr.Failed)
                 {
@@ -374,7 +373,7 @@ namespace ClientShell
             content.Sort(
                             (CloudFileInfo firstPair, CloudFileInfo nextPair) =>
                             {
-                                return firstPair.RecordName.CompareTo(nextPair.RecordName);
+                                return String.Compare(firstPair.RecordName, nextPair.RecordName, StringComparison.OrdinalIgnoreCase);
                             }
                         );
             return HRESULT.SUCCESS;
@@ -616,7 +615,7 @@ namespace ClientShell
         }
         public HRESULT NotificationOnPreMoveOut(PRJ_CALLBACK_DATA callbackData, bool isDirectory, string destinationFileName, PRJ_NOTIFICATION_PARAMETERS operationParameters)
         {
-            var old = VirtualDisk.NormalizePath(destinationFileName);
+            var old = VirtualDisk.NormalizePath(callbackData.FilePathName);
             GTrace.TraceI("[VDisk][def][pre][moveout]" + old
                         + ", IsDir:" + isDirectory .ToString() + "," + Path.GetFileName(callbackData.TriggeringProcessImageFileName));
             return HRESULT.SUCCESS;

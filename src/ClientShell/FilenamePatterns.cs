@@ -204,6 +204,7 @@ namespace ClientShell
             if (hr.Failed)
             {
                 GladCoreLib.GTrace.TraceE("[VDisk][PFHM][renamed]" + srcPath + "==>" + DstPath + ", failed to rename:" + hr.HexString);
+                Close(srcPath);
                 return hr;
             }
 

@@ -91,6 +91,10 @@ namespace ClientShell
                         }
                         int w = 0;
                        WOSRESULT wr=  CloudFileHandleMgr.WriteFile(out w, (CloudFileHandle)mHandle, pos, buff);       
+                        if (!wr.Success || w != n)
+                        {
+                            throw new Exception("bad write");
+                        }
                         pos += n;
                     }
                 }

@@ -70,9 +70,9 @@ namespace ClientShell
                 }
                 catch (Exception)
                 {
-                    // Any exception waits 50 s and does not watch the stop event, so a stop can be
-                    // held up that long.
-                    Thread.Sleep(50000);
+                    // Any exception waits 50 s, and returns at once if a stop is signalled in the
+                    // meantime.
+                    if (mStopEvent.WaitOne(50000)) return;
                 }
             }
         }

@@ -2061,11 +2061,8 @@ namespace ClientShell
                             int nPercent = (int)dPercent;
                             status.SyncProgress = nPercent;
                         }
-                        else
-                        {
-                            status.SyncStatus = BrandingMgrWin.GetUIString("Syncing (%d items)", 32).
-                                Replace("%d", "" + nTotalSubTasks);
-                        }
+                        status.SyncStatus = BrandingMgrWin.GetUIString("Syncing (%d items)", 32).
+                            Replace("%d", "" + nTotalSubTasks);
                         break;
                     case PelleNex.SyncTaskStatus.Pausing:
                         status.SyncIcon = System.Net.WebUtility.HtmlDecode("&#x155;");

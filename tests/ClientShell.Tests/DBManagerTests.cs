@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Data.Common;
+using System.Linq;
 using GladCoreLib;
 using Npgsql;
 using Xunit;
@@ -59,7 +60,8 @@ namespace ClientShell.Tests
         public void PostgresGivesMainAndCreatesTheUserDatabase()
         {
             UsePostgres(TallanorKey.Encrypt(PgPort + "\n" + PgUser + "\n" + PgPassword, Key));
-            ClientCtrl.mUserName = "pg.user-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            // Capitals and a leading digit, which an unquoted name would fold or refuse.
+            ClientCtrl.mUserName = "7Pg.User-" + Guid.NewGuid().ToString("N").Substring(0, 8);
             CSDatabaseInterface main = DBManager.GetFileSysDB(3);
             Assert.Equal(CSDBType.eDbPostGres, main.SubType);
             Assert.False(main.DatabaseExists(DBManager.UserDBName));
@@ -72,9 +74,16 @@ namespace ClientShell.Tests
             Assert.False(main.TableExists("subtasks"));
             Assert.True(user.IsLive());
             RunStatements(user, "@");
+            user.ExecuteCmdWithExcep("CREATE INDEX ix_name ON subtasks (name)");
+            user.ExecuteCmdWithExcep("ALTER TABLE subtasks ADD CONSTRAINT ck_id CHECK (id > 0)");
+            Assert.True(user.ColExists("subtasks", "name"));
+            Assert.False(user.ColExists("subtasks", "size"));
+            Assert.True(user.IndexExists("subtasks", "ix_name"));
+            Assert.True(user.IndexExists("subtasks", "ck_id"));
+            Assert.False(user.IndexExists("subtasks", "ix_size"));
 
             NpgsqlConnection.ClearAllPools();
-            main.ExecuteCmd("DROP DATABASE " + DBManager.UserDBName + " WITH (FORCE)");
+            main.ExecuteCmd("DROP DATABASE \"" + DBManager.UserDBName + "\" WITH (FORCE)");
         }
 
         [Fact]
@@ -90,6 +99,10 @@ namespace ClientShell.Tests
             Assert.Throws<Microsoft.Data.Sqlite.SqliteException>(() => db.ExecuteCmdWithExcep("INSERT INTO missing VALUES (1)"));
             Assert.Null(db.GetData("SELECT * FROM missing"));
             RunStatements(db, "@");
+            // SQLite types each value: a null, then an integer, then text in one column.
+            db.ExecuteCmdWithExcep("CREATE TABLE mixed (v); INSERT INTO mixed VALUES (NULL), (1), ('text')");
+            DataTable mixed = db.GetData("SELECT v FROM mixed ORDER BY rowid");
+            Assert.Equal(new object[] { DBNull.Value, 1L, "text" }, mixed.Rows.Cast<DataRow>().Select(r => r[0]));
         }
 
         /// <summary>

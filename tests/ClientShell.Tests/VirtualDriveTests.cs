@@ -124,12 +124,15 @@ namespace ClientShell.Tests
             Directory.CreateDirectory(Path.Combine(files, "69a884c0-9f3b-4736-af57-cca7c3cdc1b8"));
             File.WriteAllText(Path.Combine(files, "Zebra.txt"), "z");
             File.WriteAllText(Path.Combine(files, "apple.txt"), "a");
+            File.WriteAllText(Path.Combine(files, "ab.txt"), "b");
+            File.WriteAllText(Path.Combine(files, "a-c.txt"), "c");
             // Being deleted: the other device holds it open, marked for delete.
             File.WriteAllText(Path.Combine(files, "old.txt"), "o");
             var h = NamespaceAPIBase.Call<Cloud.HandleReply>(mCloud.AccessPoint, "/api/file/open", new { Path = "/old.txt" }, mDevice);
             Assert.True(NamespaceAPIBase.Call<Result>(mCloud.AccessPoint, "/api/file/delete", new { Handle = h.Handle, Delete = true }, mDevice).Success);
 
-            Assert.Equal(new[] { "apple.txt", "Documents\\", "Projects\\", "Zebra.txt" }, List("/"));
+            // In the projection's file-name order: ordinal, case-insensitive.
+            Assert.Equal(new[] { "a-c.txt", "ab.txt", "apple.txt", "Documents\\", "Projects\\", "Zebra.txt" }, List("/"));
             Assert.Equal(new[] { "welcome.txt" }, List("/Documents"));
         }
 
@@ -193,6 +196,12 @@ namespace ClientShell.Tests
             Directory.CreateDirectory(Path.Combine(outside, "sub"));
             File.WriteAllText(Path.Combine(outside, "a.txt"), "alpha");
             File.WriteAllText(Path.Combine(outside, "sub", "b.txt"), "beta");
+
+            // A file moved in and deleted before it is looked at ends its work item.
+            string gone = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            File.WriteAllText(gone, "gone");
+            Assert.Equal(0, OsApp_Move(gone, OnDrive("/gone.txt")));
+            File.Delete(OnDrive("/gone.txt"));
 
             Assert.Equal(0, OsApp_Move(outside, OnDrive("/Inbox")));
             Until(() => CloudText("/Inbox/sub/b.txt") == "beta" && CloudText("/Inbox/a.txt") == "alpha");
@@ -290,6 +299,11 @@ namespace ClientShell.Tests
             Assert.Equal(0, OsApp_Delete(OnDrive("/local.txt")));
             Write("/local.txt", CreateNew, "made anew");
             Assert.Equal("made anew", CloudText("/local.txt"));
+
+            // A folder moved into one the cloud lacks: the cloud rename fails, its handle goes.
+            Directory.CreateDirectory(OnDrive("/LocalOnly"));
+            OsApp_Move(OnDrive("/Projects"), OnDrive("/LocalOnly/Projects"));
+            Assert.Equal(HRESULT.E_FILENOTFOUND.RawValue, FileClientHandleMgr.OpenExisting("/Projects", true, true, out h, pid, "app").RawValue);
         }
     }
 }
