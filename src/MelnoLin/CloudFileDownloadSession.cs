@@ -32,6 +32,10 @@ namespace MelnoLin
         /// Count of bytes the system has accepted; used as the file offset of the next transfer.
         /// </summary>
         long _transferred;
+        /// <summary>
+        /// Set once a failure status has been sent back, so Start reports the request failed.
+        /// </summary>
+        bool _failed;
 
         public CloudFileDownloadSession(string cloudName, CF_CALLBACK_INFO callbackInfo, CF_CALLBACK_PARAMETERS callbackParams)
         {
@@ -49,11 +53,12 @@ namespace MelnoLin
                 _cloudFile.Close();
                 _cloudFile = null;
             }
+            _doneEvent.Dispose();
         }
 
         /// <summary>
         /// Returns only after _doneEvent is set, so if OnData is never called with the final bytes
-        /// this call never returns.
+        /// this call never returns; false when a failure status was sent back.
         /// </summary>
         public bool Start()
         {
@@ -70,6 +75,8 @@ namespace MelnoLin
 
             // Completion is signalled from OnData, which may run on another thread.
             _doneEvent.WaitOne();
+            if (_failed)
+                return false;
 
             GTrace.TraceI($"[SyncEngine][CloudFileDownloadSession][Start] Success: {_cloudName}, offset={_callbackParams.FetchData.RequiredFileOffset}, length={_callbackParams.FetchData.RequiredLength}, total={_cloudFile.TotalSize}, buffer={BufferSize}");
             return true;
@@ -98,13 +105,13 @@ namespace MelnoLin
                     left = Math.Min(BufferSize - _backlog, n - i);
                     Buffer.BlockCopy(data, i, _data, _backlog, left);
                     _backlog += left;
-                    // The return value of TransferData is ignored, so a failed transfer still
-                    // clears the backlog while _transferred stays put, and the offset check
-                    // rejects the next call.
+                    // A failed transfer fails the whole request through the catch below; the
+                    // backlog is dropped first, so the offset check rejects any later call.
                     if (_backlog == BufferSize)
                     {
-                        TransferData(_data, BufferSize);
                         _backlog = 0;
+                        if (!TransferData(_data, BufferSize))
+                            throw new Exception("transfer failed");
                     }
                 }
 
@@ -114,8 +121,8 @@ namespace MelnoLin
                 {
                     // Flushes the final short chunk, since a tail smaller than BufferSize would
                     // otherwise never be sent.
-                    if (_backlog != 0)
-                        TransferData(_data, _backlog);
+                    if (_backlog != 0 && !TransferData(_data, _backlog))
+                        throw new Exception("transfer failed");
                     GTrace.TraceI($"[SyncEngine][CloudFileDownloadSession][OnData] All data, done: {_cloudName}, offset={offset}, length={n}, backlog={_backlog}, transferred={_transferred}, total={_cloudFile.TotalSize}");
                     _doneEvent.Set();
                 }
@@ -179,6 +186,7 @@ namespace MelnoLin
         /// </summary>
         private void SendBackFailedResult(NTStatus status)
         {
+            _failed = true;
             CF_OPERATION_INFO operation = GetOperationInfoFromCallbackInfo(_callbackInfo, CF_OPERATION_TYPE.CF_OPERATION_TYPE_TRANSFER_DATA);
             CF_PARA_TRANSFERDATA transferData = new CF_PARA_TRANSFERDATA()
             {

@@ -9,5 +9,6 @@ namespace MelnoLin
     public enum EFileAttributes : uint
     {
         Normal = 0x00000080,
+        BackupSemantics = 0x02000000,
     }
 }

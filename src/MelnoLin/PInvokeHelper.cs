@@ -60,23 +60,23 @@ namespace MelnoLin
         }
 
         /// <summary>
-        /// Every property reads from 4 bytes past RawData, just after the 32-bit ParamSize, and
-        /// copies a new struct on each access.
+        /// Every property reads from 8 bytes past RawData, where the 8-byte-aligned union starts
+        /// after the 32-bit ParamSize, and copies a new struct on each access.
         /// </summary>
-        public CF_CANCEL Cancel => (CF_CANCEL)Marshal.PtrToStructure(IntPtr.Add(mRawData, 4), typeof(CF_CANCEL));
-        public CF_CLOSECOMPLETION CloseCompletion => (CF_CLOSECOMPLETION)Marshal.PtrToStructure(IntPtr.Add(mRawData, 4), typeof(CF_CLOSECOMPLETION));
-        public CF_DEHYDRATE Dehydrate => (CF_DEHYDRATE)Marshal.PtrToStructure(IntPtr.Add(mRawData, 4), typeof(CF_DEHYDRATE));
-        public RAW_CF_DEHYDRATECOMPLETION DehydrateCompletion => (RAW_CF_DEHYDRATECOMPLETION)Marshal.PtrToStructure(IntPtr.Add(mRawData, 4), typeof(RAW_CF_DEHYDRATECOMPLETION));
-        public RAW_CF_DELETE Delete => (RAW_CF_DELETE)Marshal.PtrToStructure(IntPtr.Add(mRawData, 4), typeof(RAW_CF_DELETE));
-        public RAW_CF_DELETECOMPLETION DeleteCompletion => (RAW_CF_DELETECOMPLETION)Marshal.PtrToStructure(IntPtr.Add(mRawData, 4), typeof(RAW_CF_DELETECOMPLETION));
-        public RAW_CF_FETCHDATA FetchData => (RAW_CF_FETCHDATA)Marshal.PtrToStructure(IntPtr.Add(mRawData, 4), typeof(RAW_CF_FETCHDATA));
+        public CF_CANCEL Cancel => (CF_CANCEL)Marshal.PtrToStructure(IntPtr.Add(mRawData, 8), typeof(CF_CANCEL));
+        public CF_CLOSECOMPLETION CloseCompletion => (CF_CLOSECOMPLETION)Marshal.PtrToStructure(IntPtr.Add(mRawData, 8), typeof(CF_CLOSECOMPLETION));
+        public CF_DEHYDRATE Dehydrate => (CF_DEHYDRATE)Marshal.PtrToStructure(IntPtr.Add(mRawData, 8), typeof(CF_DEHYDRATE));
+        public RAW_CF_DEHYDRATECOMPLETION DehydrateCompletion => (RAW_CF_DEHYDRATECOMPLETION)Marshal.PtrToStructure(IntPtr.Add(mRawData, 8), typeof(RAW_CF_DEHYDRATECOMPLETION));
+        public RAW_CF_DELETE Delete => (RAW_CF_DELETE)Marshal.PtrToStructure(IntPtr.Add(mRawData, 8), typeof(RAW_CF_DELETE));
+        public RAW_CF_DELETECOMPLETION DeleteCompletion => (RAW_CF_DELETECOMPLETION)Marshal.PtrToStructure(IntPtr.Add(mRawData, 8), typeof(RAW_CF_DELETECOMPLETION));
+        public RAW_CF_FETCHDATA FetchData => (RAW_CF_FETCHDATA)Marshal.PtrToStructure(IntPtr.Add(mRawData, 8), typeof(RAW_CF_FETCHDATA));
         public CFFetchPlaceholdersPara FetchPlaceholders
         {
             get
             {
 
                 CFFetchPlaceholdersPara fph = new CFFetchPlaceholdersPara();
-                RAW_CF_FETCHPLACEHOLDERS raw = (RAW_CF_FETCHPLACEHOLDERS)Marshal.PtrToStructure(IntPtr.Add(mRawData, 4), typeof(RAW_CF_FETCHPLACEHOLDERS));
+                RAW_CF_FETCHPLACEHOLDERS raw = (RAW_CF_FETCHPLACEHOLDERS)Marshal.PtrToStructure(IntPtr.Add(mRawData, 8), typeof(RAW_CF_FETCHPLACEHOLDERS));
 
 
                 fph.Flags = raw.Flags;
@@ -89,10 +89,10 @@ namespace MelnoLin
                 return fph;
             }
         }
-        public CF_OPENCOMPLETION OpenCompletion => (CF_OPENCOMPLETION)Marshal.PtrToStructure(IntPtr.Add(mRawData, 4), typeof(CF_OPENCOMPLETION));
-        public RAW_CF_RENAME Rename => (RAW_CF_RENAME)Marshal.PtrToStructure(IntPtr.Add(mRawData, 4), typeof(RAW_CF_RENAME));
-        public RAW_CF_RENAMECOMPLETION RenameCompletion => (RAW_CF_RENAMECOMPLETION)Marshal.PtrToStructure(IntPtr.Add(mRawData, 4), typeof(RAW_CF_RENAMECOMPLETION));
-        public RAW_CF_VALIDATEDATA ValidateData => (RAW_CF_VALIDATEDATA)Marshal.PtrToStructure(IntPtr.Add(mRawData, 4), typeof(RAW_CF_VALIDATEDATA));
+        public CF_OPENCOMPLETION OpenCompletion => (CF_OPENCOMPLETION)Marshal.PtrToStructure(IntPtr.Add(mRawData, 8), typeof(CF_OPENCOMPLETION));
+        public RAW_CF_RENAME Rename => (RAW_CF_RENAME)Marshal.PtrToStructure(IntPtr.Add(mRawData, 8), typeof(RAW_CF_RENAME));
+        public RAW_CF_RENAMECOMPLETION RenameCompletion => (RAW_CF_RENAMECOMPLETION)Marshal.PtrToStructure(IntPtr.Add(mRawData, 8), typeof(RAW_CF_RENAMECOMPLETION));
+        public RAW_CF_VALIDATEDATA ValidateData => (RAW_CF_VALIDATEDATA)Marshal.PtrToStructure(IntPtr.Add(mRawData, 8), typeof(RAW_CF_VALIDATEDATA));
         private IntPtr mRawData = IntPtr.Zero;
     }
 

@@ -399,7 +399,10 @@ namespace MelnoLin
                     return true;
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                GTrace.TraceException("[SyncEngine][connect]" + iProvider.SyncRoot, ex);
+            }
             return false;
         }
 
@@ -470,7 +473,7 @@ namespace MelnoLin
             // processes that use the file at the same time.
             sh_file_ = CreateFile(LocalPath,
                         EFileAccess.GenericRead, EFileShare.Read | EFileShare.Write | EFileShare.Delete, System.IntPtr.Zero,
-                        ECreationDisposition.OpenExisting, EFileAttributes.Normal, System.IntPtr.Zero);
+                        ECreationDisposition.OpenExisting, EFileAttributes.Normal | EFileAttributes.BackupSemantics, System.IntPtr.Zero);
             // When the open fails, the state built from the attributes above is returned
             // unchanged.
             if (sh_file_ == null || sh_file_.IsInvalid)
@@ -565,10 +568,12 @@ namespace MelnoLin
             long outint = 0;
             // The placeholder identity is replaced with the CloudPath bytes. Metadata and
             // dehydrate ranges are passed as zero, so only the identity and the UpdateFlags take
-            // effect.
-            res = CfUpdatePlaceholder(hOut, System.IntPtr.Zero, identityPointer, (UInt32)(identity.Length),
+            // effect. The Win32 handle is taken from the protected one, closed after the call.
+            IntPtr outh = CfGetWin32HandleFromProtectedHandle(hOut);
+            res = CfUpdatePlaceholder(outh, System.IntPtr.Zero, identityPointer, (UInt32)(identity.Length),
                 IntPtr.Zero, 0, UpdateFlags, ref outint, IntPtr.Zero);
             Marshal.FreeHGlobal(identityPointer);
+            CfCloseHandle(hOut);
 
             if (res.Failed)
             {

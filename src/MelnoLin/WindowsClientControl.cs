@@ -251,9 +251,8 @@ namespace MelnoLin
                     else
                     {
                         GTrace.TraceI("[MountShareDrives]prepare list, has cache");
+                        GladDriveLetterList = JsonConvert.DeserializeObject<user.DriveLetterListResult>(Json);
                     }
-
-                    GladDriveLetterList = JsonConvert.DeserializeObject<user.DriveLetterListResult>(Json);
                 }
                 MountShareDrives(GladDriveLetterList);
             }
@@ -300,7 +299,8 @@ namespace MelnoLin
         {
             try
             {
-                SystemControl.ExecuteCmd((ClientCmd)GladCoreLib.ClientCmd.UpdateHomeDriveBitMask, bitmask.ToString());
+                if (mSysCtrl != null)
+                    SystemControl.ExecuteCmd((ClientCmd)GladCoreLib.ClientCmd.UpdateHomeDriveBitMask, bitmask.ToString());
                 string regPath = @"Software\Microsoft\Windows\CurrentVersion\Policies\Explorer";
                 using (RegistryKey root = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32))
                 {
@@ -1016,6 +1016,7 @@ namespace MelnoLin
                     ClientShell.VirtualDisk.DefineDosDevice(0, item.DriveLetter + ":", item.UNC);
                 }
             }
+            mMountedShareDrive.Clear();
 
             ResetGladDrvLetter();
         }
@@ -1055,7 +1056,7 @@ namespace MelnoLin
                     return false;
                 }
 
-                int ret = WNetCancelConnection2(gdl.UNC, 0, true);
+                int ret = WNetCancelConnection2(gdl.DriveLetter + ":", 0, true);
                 GTrace.TraceE("[MountShareDrives][ResolveDriveLetterForce]" + gdl.DriveLetter + "," + gdl.FolderName + "," + gdl.UNC + ", net use delete:" + ret);
 
                 ClientShell.VirtualDisk.DefineDosDevice(2, gdl.DriveLetter + ":", null);

@@ -314,7 +314,7 @@ namespace MelnoLin
         /// the whole batch failed.
         /// </summary>
         public HRESULT Result;                               // [Out] A HRESULT for the result of CfCreatePlaceholders()
-        public int CreateUsn;                           // [Out] upon the successful creation of the placeholder, Contains USN assigned by the file system to the placeholder entry to be created
+        public long CreateUsn;                          // [Out] upon the successful creation of the placeholder, Contains USN assigned by the file system to the placeholder entry to be created
     }   // CF_PLACEHOLDER_CREATE_INFO
 
     public enum CF_PLACEHOLDER_INFO_CLASS

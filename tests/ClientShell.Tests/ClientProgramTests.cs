@@ -250,7 +250,8 @@ namespace ClientShell.Tests
         [Fact]
         public void AStartWithTheCloudDownGoesOfflineAndSignsInOnceItAnswers()
         {
-            string profile = NewProfile();
+            // Share drives on, with no list from the cloud and none kept.
+            string profile = NewProfile("MountShareDrive", "1");
             CSSettings.Initialize();
             string log = Path.Combine(profile, "logging", "client.log");
             string dataDir, accessPoint;
@@ -355,6 +356,10 @@ namespace ClientShell.Tests
             var q = new GladDriveLetter { DriveLetter = "Q", FolderName = "Q" };
             Assert.False(WindowsClientControl.ResolveDriveLetterAnyOneAvailable(q, shares, exists));
             Assert.Equal("Q", q.DriveLetter);
+
+            // With no native system control (as in a managed-only client) the drive is still hidden.
+            WindowsClientControl.SetHideHomeDrive(1 << 6);
+            Assert.Equal(1 << 6, UserValue(PoliciesKey, "NoDrives"));
         }
 
         [Fact]

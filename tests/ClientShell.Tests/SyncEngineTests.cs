@@ -73,6 +73,23 @@ namespace ClientShell.Tests
             return new string(target, 0, Array.IndexOf(target, '\0'));
         }
 
+        [DllImport("libc")]
+        static extern int readlink(string path, byte[] buffer, int size);
+
+        /// <summary>
+        /// How many of this process's open file descriptors are on the file.
+        /// </summary>
+        static int OpenCount(string path)
+        {
+            string full = Path.GetFullPath(path.Replace('\\', '/'));
+            var buffer = new byte[4096];
+            return Directory.GetFileSystemEntries("/proc/self/fd").Count(f =>
+            {
+                int n = readlink(f, buffer, buffer.Length);
+                return n > 0 && Encoding.UTF8.GetString(buffer, 0, n) == full;
+            });
+        }
+
         static string Identity(CF_PLACEHOLDER_BASIC_INFO info)
         {
             return Encoding.UTF8.GetString(info.FileIdentity, 0, (int)info.FileIdentityLength);
@@ -93,6 +110,7 @@ namespace ClientShell.Tests
             MountAndListDocuments();
             Assert.Equal(mRoot, MappedTo("Q:"));
             Assert.True(Directory.Exists(Local("/Projects")));
+            Assert.Equal(Placeholder | InSync | Partial, mEngine.GetPlaceholderState(Local("/Projects")));
             Assert.Equal(new[] { "big.bin", "exact.bin", "welcome.txt" },
                 Directory.GetFiles(Local("/Documents")).Select(Path.GetFileName).OrderBy(n => n).ToArray());
             Assert.Equal(big.Length, new FileInfo(Local("/Documents/big.bin")).Length);
@@ -117,10 +135,18 @@ namespace ClientShell.Tests
         public void ADownloadWhoseCloudFileIsGoneSendsTheFailureBack()
         {
             PutInCloud("/Documents/gone.bin", 1000);
+            PutInCloud("/Documents/grown.bin", 100 * 1024);
+            PutInCloud("/Documents/tail.bin", 100 * 1024);
             MountAndListDocuments();
             File.Delete(Store("/Documents/gone.bin"));
             uint transfers;
             Assert.Equal(NoSuchFile, CfStandInOpenFile(Local("/Documents/gone.bin"), out transfers));
+            // Grown in the cloud past the placeholder's size: the transfer past its end, the last
+            // full chunk or the final short one, fails the request.
+            PutInCloud("/Documents/grown.bin", 160 * 1024);
+            PutInCloud("/Documents/tail.bin", 120 * 1024);
+            Assert.Equal(InvalidParameter, CfStandInOpenFile(Local("/Documents/grown.bin"), out transfers));
+            Assert.Equal(InvalidParameter, CfStandInOpenFile(Local("/Documents/tail.bin"), out transfers));
             Assert.Equal(Placeholder | InSync | Partial, mEngine.GetPlaceholderState(Local("/Documents/gone.bin")));
         }
 
@@ -136,8 +162,15 @@ namespace ClientShell.Tests
             Assert.False(SyncEngine.CfRegisterSyncRoot(root, ref registration, ref policies, CF_REGISTER_FLAGS.CF_REGISTER_FLAG_NONE).Failed);
             Assert.True(mEngine.ConvertToPlaceHolder(root + "/a.txt", "/Documents/welcome.txt",
                 CF_CONVERT_FLAGS.CF_CONVERT_FLAG_MARK_IN_SYNC | CF_CONVERT_FLAGS.CF_CONVERT_FLAG_DEHYDRATE));
+            long required = 0, rawRequired = 0;
             CF_CALLBACK fetch = (ref CF_CALLBACK_INFO info, ref CF_CALLBACK_PARAMETERS para) =>
             {
+                // The parameter block as native code lays it out, read through CFCallbackParameters.
+                IntPtr raw = Marshal.AllocHGlobal(Marshal.SizeOf(para));
+                Marshal.StructureToPtr(para, raw, false);
+                required = para.FetchData.RequiredLength;
+                rawRequired = (long)new CFCallbackParameters(raw).FetchData.RequiredLength;
+                Marshal.FreeHGlobal(raw);
                 using (var session = new CloudFileDownloadSession("/Documents/welcome.txt", info, para))
                     session.OnData(10, new byte[5], 5);
             };
@@ -150,6 +183,8 @@ namespace ClientShell.Tests
             Assert.False(SyncEngine.CfConnectSyncRoot(root, table, IntPtr.Zero, 0, out key).Failed);
             uint transfers;
             Assert.Equal(InvalidParameter, CfStandInOpenFile(root + "/a.txt", out transfers));
+            Assert.Equal(100, required);
+            Assert.Equal(required, rawRequired);
             Assert.False(SyncEngine.CfDisconnectSyncRoot(key).Failed);
             GC.KeepAlive(fetch);
         }
@@ -198,12 +233,13 @@ namespace ClientShell.Tests
             Assert.True(mEngine.SetInSyncState(plain, CF_IN_SYNC_STATE.CF_IN_SYNC_STATE_IN_SYNC));
             Assert.Equal(Placeholder | InSync, mEngine.GetPlaceholderState(plain));
             Assert.True(mEngine.UpdatePlaceHolder(plain, "/renamed.txt", CF_UPDATE_FLAGS.CF_UPDATE_FLAG_CLEAR_IN_SYNC));
+            Assert.Equal(0, OpenCount(plain));
             info = SyncEngine.GetPlaceholderBasicInfo(plain);
             Assert.Equal(CF_IN_SYNC_STATE.CF_IN_SYNC_STATE_NOT_IN_SYNC, info.InSyncState);
             Assert.Equal("/renamed.txt", Identity(info));
             Assert.Equal("plain", File.ReadAllText(plain));
 
-            Assert.Equal(CF_PLACEHOLDER_STATE.CF_PLACEHOLDER_STATE_DIRECTORY, mEngine.GetPlaceholderState(folder));
+            Assert.Equal(CF_PLACEHOLDER_STATE.CF_PLACEHOLDER_STATE_NO_STATES, mEngine.GetPlaceholderState(folder));
             Assert.Equal(CF_IN_SYNC_STATE.CF_IN_SYNC_STATE_NOT_CLOUDFILE, SyncEngine.GetPlaceholderBasicInfo(folder).InSyncState);
 
             Assert.True(mEngine.ConvertToPlaceHolder(offline, "/offline.txt",
