@@ -31,6 +31,7 @@ namespace GladCoreLib
 
         private static readonly Dictionary<string, HttpRequestHandler> mHandlers = new Dictionary<string, HttpRequestHandler>(StringComparer.OrdinalIgnoreCase);
         private static HttpListener mListener = null;
+        private static int mBusy = 0;
 
         public static int Port { get; private set; }
 
@@ -70,6 +71,8 @@ namespace GladCoreLib
             HttpListener listener = mListener;
             mListener = null;
             if (listener == null) return;
+            // Requests being answered (a sign-out's, say) are let finish first, for up to 5 s.
+            for (int i = 0; i < 50 && mBusy > 0; i++) Thread.Sleep(100);
             try { listener.Close(); } catch (Exception) { }
             GTrace.TraceI("[websvr][stop]");
         }
@@ -81,7 +84,8 @@ namespace GladCoreLib
                 HttpListenerContext context;
                 try { context = Listener.GetContext(); }
                 catch (Exception) { return; }
-                ThreadPool.QueueUserWorkItem(_ => Dispatch(context));
+                Interlocked.Increment(ref mBusy);
+                ThreadPool.QueueUserWorkItem(_ => { try { Dispatch(context); } finally { Interlocked.Decrement(ref mBusy); } });
             }
         }
 
