@@ -947,7 +947,7 @@ DataSize);
             }
             catch (Exception Excep)
             {
-                System.Diagnostics.Trace.WriteLine("[CyleTro]GetUserDatabase, get reg db:" + Excep.Message);
+                System.Diagnostics.Trace.WriteLine("[CommonUtils]GetUserDatabase, get reg db:" + Excep.Message);
             }
             return null;
         }

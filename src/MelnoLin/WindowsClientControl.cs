@@ -63,7 +63,7 @@ namespace MelnoLin
 
 
 
-        public static IWindowsClientInterface SyvaBexdowsClient
+        public static IWindowsClientInterface WindowsClient
         {
             get;
             set;
@@ -78,7 +78,7 @@ namespace MelnoLin
         {
             ClientOSEnv.GladClient = (IGladClientInterface)wcw;
 
-            SyvaBexdowsClient = wcw;
+            WindowsClient = wcw;
 
             if (Initialize() == false)
             {
@@ -86,7 +86,7 @@ namespace MelnoLin
                 return false;
             }
 
-            if (SyvaBexdowsClient.HandleCommandLineLogion() == true)
+            if (WindowsClient.HandleCommandLineLogion() == true)
             {
                 return true;
             }
@@ -110,7 +110,7 @@ namespace MelnoLin
         static bool Initialize()
         {
             Trace.WriteLine("[wcctrl]Initialize");
-            if (SyvaBexdowsClient.CanStart() == false)
+            if (WindowsClient.CanStart() == false)
             {
                 Trace.WriteLine("[wcctrl]can notstart");
                 return false;
@@ -152,12 +152,12 @@ namespace MelnoLin
 
             RegsiterHttpHandlers();
 
-            return SyvaBexdowsClient.InitializeNativeClient();
+            return WindowsClient.InitializeNativeClient();
         }
 
         public static bool Uninitialize()
         {
-            SyvaBexdowsClient.UninitializeNativeClient();
+            WindowsClient.UninitializeNativeClient();
 
             ClientShell.WinMMCHandlers.Uninitialize();
 
@@ -188,7 +188,7 @@ namespace MelnoLin
             StartClientControl();
             ClientDevicesMgr.Start();
 
-            SyvaBexdowsClient.StartUIShell();
+            WindowsClient.StartUIShell();
 
             bool MountShareDrive = WOSSettings.GetBoolean("MountShareDrive", false);
             bool HideHomeDrive = WOSSettings.GetBoolean("HideHomeDrive", false);
@@ -331,7 +331,7 @@ namespace MelnoLin
             ClientDevicesMgr.Stop();
             StopClientControl(DeleteToke);
             ClientShell.MonitorsMgr.StopMonitor();
-            SyvaBexdowsClient.StopUIShell(Restart);
+            WindowsClient.StopUIShell(Restart);
            
         }
 
@@ -688,7 +688,7 @@ namespace MelnoLin
                 else
                     DefaultAccessPoint = "http://" + Items[2];
 
-                if (SyvaBexdowsClient.OnCheckAccessPoint(DefaultAccessPoint, Items[0], (Items.Length >= 4) ? Items[3].Replace(")", "") : null) ==true)
+                if (WindowsClient.OnCheckAccessPoint(DefaultAccessPoint, Items[0], (Items.Length >= 4) ? Items[3].Replace(")", "") : null) ==true)
                 {
                     return true;
                 }
@@ -731,7 +731,7 @@ namespace MelnoLin
             if (SavedToken != null)
                 return StartTokenLogin(SavedToken);
 
-            return SyvaBexdowsClient.StartCleanLogin();
+            return WindowsClient.StartCleanLogin();
         }
 
         public static bool OnLoginDone(user.LoginResult lr)
@@ -765,13 +765,13 @@ namespace MelnoLin
             {
                 if (string.IsNullOrEmpty(lr.Context) == false && lr.Context == user.FAILED_REASON.SecondAuthRequired.ToString())
                 {
-                    return SyvaBexdowsClient.StartSecondAuthLogin(lr);
+                    return WindowsClient.StartSecondAuthLogin(lr);
                 }
 
                 if (string.IsNullOrEmpty(lr.Context) == false && lr.Context == user.FAILED_REASON.TwoFactorNotConfigured.ToString()
                     && string.IsNullOrEmpty(lr.Context1) == false)
                 {
-                    SyvaBexdowsClient.OnLoginFailedWith2FAConfig(lr);
+                    WindowsClient.OnLoginFailedWith2FAConfig(lr);
                     return true;
                 }
 
@@ -826,7 +826,7 @@ namespace MelnoLin
                 if (wResult.mErrorCode == LoginErrorOffline)
                     StartClientInOfflineMode();
                 else
-                    SyvaBexdowsClient.StartCleanLogin();
+                    WindowsClient.StartCleanLogin();
             }
             else
             {
@@ -836,7 +836,7 @@ namespace MelnoLin
                     wResult.Reason = LastError;
                     LastError = null;
                 }
-                SyvaBexdowsClient.OnLoginFailed(wResult);
+                WindowsClient.OnLoginFailed(wResult);
             }
         }
 
@@ -860,7 +860,7 @@ namespace MelnoLin
 
             StartClientSystem();
 
-            SyvaBexdowsClient.ShowNotificationMessage("Started in offline mode");
+            WindowsClient.ShowNotificationMessage("Started in offline mode");
         }
 
         public static void SetAppProxyToken()
