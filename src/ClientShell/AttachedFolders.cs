@@ -221,7 +221,7 @@ namespace ClientShell
             }
             catch (Exception ex)
             {
-                GTrace.TraceI("[ForceSyncFile]Excep:" + ex.Message);
+                GTrace.TraceI("[Detach]Excep:" + ex.Message);
             }
             return IntPtr.Zero;
         }

@@ -50,19 +50,19 @@ namespace ClientShell
             try
             {
                 string RegPath = @"SoftWare\Classes\Applications\explorer.exe\Drives\" + TraceCounter.GetDriveLetter() + @"\DefaultIcon";
-                using (RegistryKey LocalMachine = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32))
+                using (RegistryKey CurrentUser = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32))
                 {
-                    if (LocalMachine != null)
+                    if (CurrentUser != null)
                     {
-                        RegistryKey NamespaceKey = LocalMachine.OpenSubKey(RegPath, true);
-                        if (NamespaceKey == null)
-                            NamespaceKey = LocalMachine.CreateSubKey(RegPath);
+                        RegistryKey IconKey = CurrentUser.OpenSubKey(RegPath, true);
+                        if (IconKey == null)
+                            IconKey = CurrentUser.CreateSubKey(RegPath);
 
-                        using (NamespaceKey)
+                        using (IconKey)
                         {
-                            if (NamespaceKey != null)
+                            if (IconKey != null)
                             {
-                                NamespaceKey.SetValue(null, WOSSystemInfo.ProfileDriveIconFilePath);
+                                IconKey.SetValue(null, WOSSystemInfo.ProfileDriveIconFilePath);
                             }
                         }
                     }
@@ -82,19 +82,19 @@ namespace ClientShell
             try
             {
                 string RegPath = @"SoftWare\Classes\Applications\explorer.exe\Drives\" + DrvLetter + @"\DefaultIcon";
-                using (RegistryKey LocalMachine = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32))
+                using (RegistryKey CurrentUser = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32))
                 {
-                    if (LocalMachine != null)
+                    if (CurrentUser != null)
                     {
-                        RegistryKey NamespaceKey = LocalMachine.OpenSubKey(RegPath, true);
-                        if (NamespaceKey == null)
-                            NamespaceKey = LocalMachine.CreateSubKey(RegPath);
+                        RegistryKey IconKey = CurrentUser.OpenSubKey(RegPath, true);
+                        if (IconKey == null)
+                            IconKey = CurrentUser.CreateSubKey(RegPath);
 
-                        using (NamespaceKey)
+                        using (IconKey)
                         {
-                            if (NamespaceKey != null)
+                            if (IconKey != null)
                             {
-                                NamespaceKey.SetValue(null, WOSSystemInfo.ProfileDriveIconFilePath);
+                                IconKey.SetValue(null, WOSSystemInfo.ProfileDriveIconFilePath);
                             }
                         }
                     }
@@ -111,14 +111,14 @@ namespace ClientShell
         public static void RemoveDriveLabel() {
             try
             {
-                using (RegistryKey LocalMachine = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32))
+                using (RegistryKey CurrentUser = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32))
                 {
-                    if (LocalMachine != null)
+                    if (CurrentUser != null)
                     {
                         string RegPath = @"Software\Microsoft\Windows\CurrentVersion\Explorer\MountPoints2\" + TraceCounter.GetDriveLetter();
-                        RegistryKey DriveKey = LocalMachine.OpenSubKey(RegPath, true);
+                        RegistryKey DriveKey = CurrentUser.OpenSubKey(RegPath, true);
                         if (DriveKey == null)
-                            DriveKey = LocalMachine.CreateSubKey(RegPath);
+                            DriveKey = CurrentUser.CreateSubKey(RegPath);
 
                         using (DriveKey)
                         {
@@ -143,19 +143,19 @@ namespace ClientShell
             try
             {
                 string RegPath = @"SoftWare\Classes\Applications\explorer.exe\Drives\" + TraceCounter.GetDriveLetter() + @"\DefaultIcon";
-                using (RegistryKey LocalMachine = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32))
+                using (RegistryKey CurrentUser = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32))
                 {
-                    if (LocalMachine != null)
+                    if (CurrentUser != null)
                     {
-                        RegistryKey NamespaceKey = LocalMachine.OpenSubKey(RegPath, true);
-                        if (NamespaceKey == null)
-                            NamespaceKey = LocalMachine.CreateSubKey(RegPath);
+                        RegistryKey IconKey = CurrentUser.OpenSubKey(RegPath, true);
+                        if (IconKey == null)
+                            IconKey = CurrentUser.CreateSubKey(RegPath);
 
-                        using (NamespaceKey)
+                        using (IconKey)
                         {
-                            if (NamespaceKey != null)
+                            if (IconKey != null)
                             {  
-                                NamespaceKey.SetValue(null, "");
+                                IconKey.SetValue(null, "");
                             }
                         }
                     }
@@ -172,14 +172,14 @@ namespace ClientShell
         public static void SetDriveLabel()
         {
             try            {
-                using (RegistryKey LocalMachine = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32))
+                using (RegistryKey CurrentUser = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32))
                 {
-                    if (LocalMachine != null)
+                    if (CurrentUser != null)
                     {
                         string RegPath = @"Software\Microsoft\Windows\CurrentVersion\Explorer\MountPoints2\" + TraceCounter.GetDriveLetter();
-                        RegistryKey DriveKey = LocalMachine.OpenSubKey(RegPath, true);
+                        RegistryKey DriveKey = CurrentUser.OpenSubKey(RegPath, true);
                         if (DriveKey == null)
-                            DriveKey = LocalMachine.CreateSubKey(RegPath);
+                            DriveKey = CurrentUser.CreateSubKey(RegPath);
 
                         using (DriveKey)
                         {
@@ -200,14 +200,14 @@ namespace ClientShell
         {
             try
             {
-                using (RegistryKey LocalMachine = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32))
+                using (RegistryKey CurrentUser = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32))
                 {
-                    if (LocalMachine != null)
+                    if (CurrentUser != null)
                     {
                         string RegPath = @"Software\Microsoft\Windows\CurrentVersion\Explorer\MountPoints2\" + DrvLetter;
-                        RegistryKey DriveKey = LocalMachine.OpenSubKey(RegPath, true);
+                        RegistryKey DriveKey = CurrentUser.OpenSubKey(RegPath, true);
                         if (DriveKey == null)
-                            DriveKey = LocalMachine.CreateSubKey(RegPath);
+                            DriveKey = CurrentUser.CreateSubKey(RegPath);
 
                         using (DriveKey)
                         {

@@ -12,7 +12,7 @@ namespace ClientShell
     /// </summary>
     class DBPostgres : CSDatabaseInterface
     {
-        #region "IDatabaseInterface"
+        #region "CSDatabaseInterface"
         public CSDBType Type
         {
             // Type reports eDbMySql and only SubType reports eDbPostGres, so callers that branch
@@ -133,7 +133,7 @@ namespace ClientShell
             }
             catch (Exception ex)
             {
-                GTrace.TraceI("[ExecuteCmd]GladMySqlDatabase:" + cmdtxt + ",excep:" + ex.Message);
+                GTrace.TraceI("[ExecuteCmd]GladNpgsqlDatabase:" + cmdtxt + ",excep:" + ex.Message);
                 return false;
             }
             finally
@@ -235,14 +235,14 @@ namespace ClientShell
                     // is caught and reported as false.
                     if (dt.Rows.Count == 1)
                     {
-                        GTrace.TraceI("[GladNpgsqlDatabase]TableExists, exist");
+                        GTrace.TraceI("[GladNpgsqlDatabase]DatabaseExists, exist");
                         return true;
                     }
                 }
             }
             catch (Exception ex)
             {
-                GTrace.TraceI("[GladNpgsqlDatabase]TableExists, excep:" + ex.Message);
+                GTrace.TraceI("[GladNpgsqlDatabase]DatabaseExists, excep:" + ex.Message);
             }
 
             return false;
@@ -335,7 +335,7 @@ namespace ClientShell
                     DataTable dt = GetData(cmd);
                     if (dt.Rows.Count > 0)
                     {
-                        GTrace.TraceI("[GladNpgsqlDatabase]TableExists, exist");
+                        GTrace.TraceI("[GladNpgsqlDatabase]IndexExists, exist");
                         return true;
                     }
                 }
@@ -346,14 +346,14 @@ namespace ClientShell
                     DataTable dt = GetData(cmd);
                     if (dt.Rows.Count > 0)
                     {
-                        GTrace.TraceI("[GladNpgsqlDatabase]TableExists, exist");
+                        GTrace.TraceI("[GladNpgsqlDatabase]IndexExists, exist");
                         return true;
                     }
                 }
             }
             catch (Exception ex)
             {
-                GTrace.TraceI("[GladNpgsqlDatabase]TableExists, excep:" + ex.Message);
+                GTrace.TraceI("[GladNpgsqlDatabase]IndexExists, excep:" + ex.Message);
             }
 
             return false;

@@ -13,7 +13,7 @@ namespace ClientShell
     /// </summary>
     public class DBSqlite : CSDatabaseInterface
     {
-        #region "IDatabaseInterface"
+        #region "CSDatabaseInterface"
         public CSDBType Type
         {
             get { return CSDBType.eSqlite; }
@@ -132,8 +132,7 @@ namespace ClientShell
             }
             catch (Exception ex)
             {
-                // The log tag says MySql, but this is the SQLite path.
-                Trace.WriteLine("[ExecuteCmd]GladMySqlDatabase:" + cmdtxt + ",excep:" + ex.Message);
+                Trace.WriteLine("[sqlite][ExecuteCmd]" + cmdtxt + ",excep:" + ex.Message);
                 return false;
             }
             finally

@@ -71,12 +71,12 @@ namespace ClientShell
                     // zero read ends the copy with an error instead of looping forever.
                     while (len != pos)
                     {
-                        long duringTime = len - pos;
-                        if (duringTime > bufsize)
-                            duringTime = bufsize;
-                        byte[] buff = new byte[duringTime]; //128KB
+                        long chunkLength = len - pos;
+                        if (chunkLength > bufsize)
+                            chunkLength = bufsize;
+                        byte[] buff = new byte[chunkLength]; //128KB
 
-                        int n = fs.Read(buff, 0, (int)duringTime);
+                        int n = fs.Read(buff, 0, (int)chunkLength);
                         if (n == 0)
                         {
                             throw new Exception("Connection lost");
@@ -85,7 +85,7 @@ namespace ClientShell
 
                         // A short read also ends the copy, because the chunk size and the offset
                         // are not adjusted for it.
-                        if (duringTime != n)
+                        if (chunkLength != n)
                         {
                             throw new Exception("bad read");
                         }

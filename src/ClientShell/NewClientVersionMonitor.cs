@@ -63,11 +63,11 @@ namespace ClientShell
                 {
                     if (hklm != null)
                     {
-                        using (RegistryKey MachineRun = hklm.OpenSubKey("Software\\Tallanor\\AutoUpdate"))
+                        using (RegistryKey AutoUpdateKey = hklm.OpenSubKey("Software\\Tallanor\\AutoUpdate"))
                         {
-                            if (MachineRun != null)
+                            if (AutoUpdateKey != null)
                             {
-                                return MachineRun.GetValue("CurrentVersion");
+                                return AutoUpdateKey.GetValue("CurrentVersion");
                             }
                         }
                     }

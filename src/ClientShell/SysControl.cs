@@ -858,10 +858,10 @@ DataSize);
             int Count = 0;
             try
             {
-		int Id = 0;
-                for (Id = 0; Id < Max; Id++)
+		int i = 0;
+                for (i = 0; i < Max; i++)
                 {
-                    if (s[Id] == 0)
+                    if (s[i] == 0)
                     {
                         break;
                     }
@@ -899,12 +899,12 @@ DataSize);
         {
                         try
             {
-                System.Int32 Id = 0;
+                System.Int32 i = 0;
                 // Compares gb1.Length bytes, so gb2 must point to at least that many readable
                 // bytes. An empty gb1 always matches.
-                for (; Id < gb1.Length; Id++)
+                for (; i < gb1.Length; i++)
                 {
-                    if (gb1[Id] != gb2[Id])
+                    if (gb1[i] != gb2[i])
                     {
                         return false;
                     }

@@ -153,9 +153,9 @@ namespace ClientShell
                 HttpListenerResponse response = context.Response;
 
                 System.IO.StreamReader reader = new System.IO.StreamReader(request.InputStream);
-                String nameToDetach = reader.ReadToEnd();
+                String folder = reader.ReadToEnd();
 
-                FileServer.EnableOfflineEx(nameToDetach);
+                FileServer.EnableOfflineEx(folder);
 
                 PelleNex.LocalWebServer.SendResponse(context, PelleNex.WebResultCode.Success, "");
                 return;
@@ -176,8 +176,8 @@ namespace ClientShell
                 HttpListenerResponse response = context.Response;
 
                 System.IO.StreamReader reader = new System.IO.StreamReader(request.InputStream);
-                String nameToDetach = reader.ReadToEnd();
-                FileServer.DisableOffline(nameToDetach);
+                String folder = reader.ReadToEnd();
+                FileServer.DisableOffline(folder);
 
                 PelleNex.LocalWebServer.SendResponse(context, PelleNex.WebResultCode.Success, "");
                 return;
@@ -199,9 +199,9 @@ namespace ClientShell
                 HttpListenerResponse response = context.Response;
 
                 System.IO.StreamReader reader = new System.IO.StreamReader(request.InputStream);
-                String nameToDetach = reader.ReadToEnd();
+                String cloudFolder = reader.ReadToEnd();
 
-                FileServer.ForceSyncFolder(nameToDetach);
+                FileServer.ForceSyncFolder(cloudFolder);
                 PelleNex.LocalWebServer.SendResponse(context, PelleNex.WebResultCode.Success, "");
                 return;
             }
@@ -221,9 +221,9 @@ namespace ClientShell
                 HttpListenerResponse response = context.Response;
 
                 System.IO.StreamReader reader = new System.IO.StreamReader(request.InputStream);
-                String nameToDetach = reader.ReadToEnd();
+                String folder = reader.ReadToEnd();
 
-                AttachedFolders.AddExcludFolder(nameToDetach);
+                AttachedFolders.AddExcludFolder(folder);
                 PelleNex.LocalWebServer.SendResponse(context, PelleNex.WebResultCode.Success, "");
                 return;
             }
@@ -550,7 +550,7 @@ namespace ClientShell
             }
             catch (System.Exception exc)
             {
-                PelleNex.GTrace.TraceE("[HandleResumeSyncTask][ex]" + exc.ToString());
+                PelleNex.GTrace.TraceE("[HandleResumeTask][ex]" + exc.ToString());
                 PelleNex.LocalWebServer.SendResponse(context, PelleNex.WebResultCode.Failure, exc.ToString());
                 return;
             }
@@ -685,7 +685,7 @@ namespace ClientShell
             }
             catch (System.Exception exc)
             {
-                PelleNex.GTrace.TraceE("[HandleGetRestorePendingTasks][ex]" + exc.ToString());
+                PelleNex.GTrace.TraceE("[HandleGetRestorePendingTaskCount][ex]" + exc.ToString());
                 PelleNex.LocalWebServer.SendResponse(context, PelleNex.WebResultCode.Failure, exc.ToString());
                 return;
             }
@@ -742,7 +742,7 @@ namespace ClientShell
             }
             catch (System.Exception exc)
             {
-                PelleNex.GTrace.TraceE("[HandleGetRestoreTask][ex]" + exc.ToString());
+                PelleNex.GTrace.TraceE("[HandleGetRestoreTaskItems][ex]" + exc.ToString());
                 PelleNex.LocalWebServer.SendResponse(context, PelleNex.WebResultCode.Failure, exc.ToString());
                 return;
             }
@@ -770,7 +770,7 @@ namespace ClientShell
             }
             catch (System.Exception exc)
             {
-                PelleNex.GTrace.TraceE("[HandleGetRestoreTask][ex]" + exc.ToString());
+                PelleNex.GTrace.TraceE("[HandleGetRestoreRunningTasks][ex]" + exc.ToString());
                 PelleNex.LocalWebServer.SendResponse(context, PelleNex.WebResultCode.Failure, exc.ToString());
                 return;
             }
@@ -810,9 +810,9 @@ namespace ClientShell
                 HttpListenerResponse response = context.Response;
 
                 System.IO.StreamReader reader = new System.IO.StreamReader(request.InputStream);
-                String tool = reader.ReadToEnd();
+                String body = reader.ReadToEnd();
 
-                user.Result ret = PelleNex.ClientBackupMgr.GetBackupSetScheduleSettings(tool);
+                user.Result ret = PelleNex.ClientBackupMgr.GetBackupSetScheduleSettings(body);
                 if (ret == null || (!ret.Success))
                 {
                     PelleNex.LocalWebServer.SendResponse(context, PelleNex.WebResultCode.Failure, ret.Reason);
@@ -881,7 +881,7 @@ namespace ClientShell
             }
             catch (System.Exception exc)
             {
-                PelleNex.GTrace.TraceE("[HandleGetBackupTaskRuns][ex]" + exc.ToString());
+                PelleNex.GTrace.TraceE("[HandleGetBackupPendingTasks][ex]" + exc.ToString());
                 PelleNex.LocalWebServer.SendResponse(context, PelleNex.WebResultCode.Failure, exc.ToString());
                 return;
             }
@@ -924,9 +924,9 @@ namespace ClientShell
                 HttpListenerResponse response = context.Response;
 
                 System.IO.StreamReader reader = new System.IO.StreamReader(request.InputStream);
-                String tool = reader.ReadToEnd();
+                String body = reader.ReadToEnd();
 
-                user.Result ret = PelleNex.ClientBackupMgr.GetBackupSetTargetFolders(tool);
+                user.Result ret = PelleNex.ClientBackupMgr.GetBackupSetTargetFolders(body);
                 if (ret == null || (!ret.Success))
                 {
                     PelleNex.LocalWebServer.SendResponse(context, PelleNex.WebResultCode.Failure, ret.Reason);
@@ -1126,9 +1126,9 @@ namespace ClientShell
                 HttpListenerResponse response = context.Response;
 
                 System.IO.StreamReader reader = new System.IO.StreamReader(request.InputStream);
-                String tool = reader.ReadToEnd();
+                String body = reader.ReadToEnd();
 
-                user.Result ret = PelleNex.ClientBackupMgr.AddNewBackupSet(tool);
+                user.Result ret = PelleNex.ClientBackupMgr.AddNewBackupSet(body);
                 if (ret == null || (!ret.Success))
                 {
                     PelleNex.LocalWebServer.SendResponse(context, PelleNex.WebResultCode.Failure, ret.Reason);
@@ -1183,9 +1183,9 @@ namespace ClientShell
                 HttpListenerResponse response = context.Response;
 
                 System.IO.StreamReader reader = new System.IO.StreamReader(request.InputStream);
-                String tool = reader.ReadToEnd();
+                String body = reader.ReadToEnd();
 
-                user.Result ret = PelleNex.ClientBackupMgr.EditTargetFolder(tool);
+                user.Result ret = PelleNex.ClientBackupMgr.EditTargetFolder(body);
                 if (ret == null || (!ret.Success))
                 {
                     PelleNex.LocalWebServer.SendResponse(context, PelleNex.WebResultCode.Failure, ret.Reason);
@@ -1211,9 +1211,9 @@ namespace ClientShell
                 HttpListenerResponse response = context.Response;
 
                 System.IO.StreamReader reader = new System.IO.StreamReader(request.InputStream);
-                String tool = reader.ReadToEnd();
+                String body = reader.ReadToEnd();
 
-                user.Result ret = PelleNex.ClientBackupMgr.AddTargetFolder(tool);
+                user.Result ret = PelleNex.ClientBackupMgr.AddTargetFolder(body);
                 if (ret == null || (!ret.Success))
                 {
                     PelleNex.LocalWebServer.SendResponse(context, PelleNex.WebResultCode.Failure, ret.Reason);
@@ -1239,9 +1239,9 @@ namespace ClientShell
                 HttpListenerResponse response = context.Response;
 
                 System.IO.StreamReader reader = new System.IO.StreamReader(request.InputStream);
-                String tool = reader.ReadToEnd();
+                String body = reader.ReadToEnd();
 
-                user.Result ret = PelleNex.ClientBackupMgr.DeleteTargetFolder(tool);
+                user.Result ret = PelleNex.ClientBackupMgr.DeleteTargetFolder(body);
                 if (ret == null || (!ret.Success))
                 {
                     PelleNex.LocalWebServer.SendResponse(context, PelleNex.WebResultCode.Failure, ret.Reason);
@@ -1253,7 +1253,7 @@ namespace ClientShell
             }
             catch (System.Exception exc)
             {
-                PelleNex.GTrace.TraceE("[HandleAddTargetFolders][ex]" + exc.ToString());
+                PelleNex.GTrace.TraceE("[HandleDeleteTargetFolder][ex]" + exc.ToString());
                 PelleNex.LocalWebServer.SendResponse(context, PelleNex.WebResultCode.Failure, exc.ToString());
                 return;
             }
@@ -1309,7 +1309,7 @@ namespace ClientShell
             }
             catch (System.Exception exc)
             {
-                PelleNex.GTrace.TraceE("[HandleEnumSnapshots][ex]" + exc.ToString());
+                PelleNex.GTrace.TraceE("[HandleEnumDeviceSnapshots][ex]" + exc.ToString());
                 PelleNex.LocalWebServer.SendResponse(context, PelleNex.WebResultCode.Failure, exc.ToString());
                 return;
             }
@@ -1394,7 +1394,7 @@ namespace ClientShell
             }
             catch (System.Exception exc)
             {
-                PelleNex.GTrace.TraceE("[HandleForceStartBackupSet][ex]" + exc.ToString());
+                PelleNex.GTrace.TraceE("[HandleSetBackupSetName][ex]" + exc.ToString());
                 PelleNex.LocalWebServer.SendResponse(context, PelleNex.WebResultCode.Failure, exc.ToString());
                 return;
             }
@@ -1473,7 +1473,7 @@ namespace ClientShell
             }
             catch (System.Exception exc)
             {
-                PelleNex.GTrace.TraceE("[HandleResumeSyncTask][ex]" + exc.ToString());
+                PelleNex.GTrace.TraceE("[HandleForceStartTask][ex]" + exc.ToString());
                 PelleNex.LocalWebServer.SendResponse(context, PelleNex.WebResultCode.Failure, exc.ToString());
                 return;
             }
@@ -1498,7 +1498,7 @@ namespace ClientShell
             }
             catch (System.Exception exc)
             {
-                PelleNex.GTrace.TraceE("[RecvNLogin][ex]" + exc.ToString());
+                PelleNex.GTrace.TraceE("[HandleGetProdIcon][ex]" + exc.ToString());
                 PelleNex.LocalWebServer.SendResponse(context, PelleNex.WebResultCode.Failure, exc.ToString());
                 return;
             }
@@ -1522,7 +1522,7 @@ namespace ClientShell
             }
             catch (System.Exception exc)
             {
-                PelleNex.GTrace.TraceE("[RecvNLogin][ex]" + exc.ToString());
+                PelleNex.GTrace.TraceE("[HandleSignout][ex]" + exc.ToString());
                 PelleNex.LocalWebServer.SendResponse(context, PelleNex.WebResultCode.Failure, exc.ToString());
                 return;
             }
@@ -1574,7 +1574,7 @@ namespace ClientShell
             }
             catch (System.Exception exc)
             {
-                PelleNex.GTrace.TraceE("[RecvNLogin][ex]" + exc.ToString());
+                PelleNex.GTrace.TraceE("[HandleGetStatus][ex]" + exc.ToString());
                 PelleNex.LocalWebServer.SendResponse(context, PelleNex.WebResultCode.Failure, exc.ToString());
                 return;
             }
@@ -1587,8 +1587,8 @@ namespace ClientShell
                 HttpListenerRequest request = context.Request;
                 HttpListenerResponse response = context.Response;
 
-                List<user.NamedValue> line = PelleNex.FileSysDB.GetOfflineFolders();                
-                String jsonResonse = Newtonsoft.Json.JsonConvert.SerializeObject(line, Newtonsoft.Json.Formatting.None);
+                List<user.NamedValue> offlineFolders = PelleNex.FileSysDB.GetOfflineFolders();                
+                String jsonResonse = Newtonsoft.Json.JsonConvert.SerializeObject(offlineFolders, Newtonsoft.Json.Formatting.None);
                 PelleNex.GTrace.TraceI("[websvr]HandleGetOfflineFolders:jsonResponse: " + jsonResonse);
                 PelleNex.LocalWebServer.SendResponse(context, PelleNex.WebResultCode.Success, jsonResonse);
                 return;
@@ -1714,7 +1714,7 @@ namespace ClientShell
             }
             catch (System.Exception exc)
             {
-                PelleNex.GTrace.TraceE("[HandleGetSysInfo][ex]" + exc.ToString());
+                PelleNex.GTrace.TraceE("[HandleGetScheduledTasks][ex]" + exc.ToString());
                 PelleNex.LocalWebServer.SendResponse(context, PelleNex.WebResultCode.Failure, exc.ToString());
                 return;
             }        
@@ -1818,7 +1818,7 @@ namespace ClientShell
             }
             catch (System.Exception exc)
             {
-                PelleNex.GTrace.TraceE("[HandleGetRunningTasks][ex]" + exc.ToString());
+                PelleNex.GTrace.TraceE("[HandleDeleteSubtask][ex]" + exc.ToString());
                 PelleNex.LocalWebServer.SendResponse(context, PelleNex.WebResultCode.Failure, exc.ToString());
                 return;
             }
@@ -1968,7 +1968,7 @@ namespace ClientShell
             }
             catch (System.Exception exc)
             {
-                PelleNex.GTrace.TraceE("[HandleGetSysInfo][ex]" + exc.ToString());
+                PelleNex.GTrace.TraceE("[HandleGetSyncStatus][ex]" + exc.ToString());
                 PelleNex.LocalWebServer.SendResponse(context, PelleNex.WebResultCode.Failure, exc.ToString());
                 return;
             }
@@ -2112,7 +2112,7 @@ namespace ClientShell
             }
             catch (System.Exception exc)
             {
-                PelleNex.GTrace.TraceE("[HandleGetSysInfo][ex]" + exc.ToString());
+                PelleNex.GTrace.TraceE("[HandleGetBackupSets][ex]" + exc.ToString());
                 PelleNex.LocalWebServer.SendResponse(context, PelleNex.WebResultCode.Failure, exc.ToString());
                 return;
             }
@@ -2160,15 +2160,15 @@ namespace ClientShell
             }
             catch (System.Exception exc)
             {
-                PelleNex.GTrace.TraceE("[HandleGetRestoreTasks][ex]" + exc.ToString());
+                PelleNex.GTrace.TraceE("[HandleEnumUserDevices][ex]" + exc.ToString());
                 PelleNex.LocalWebServer.SendResponse(context, PelleNex.WebResultCode.Failure, exc.ToString());                
                 return;
             }      
         }
 
-        static String CorrectLable(String s, int CloudId)
+        static String CorrectLable(String s, int index)
         {
-            s = BrandingMgrWin.GetUIString(s, CloudId);
+            s = BrandingMgrWin.GetUIString(s, index);
             return s.Replace("Tallanor Cloud", PelleNex.BrandingMgrBase.ProductName);
         }
     }

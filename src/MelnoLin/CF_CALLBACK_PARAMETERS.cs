@@ -69,20 +69,20 @@ namespace MelnoLin
         {
             // Pinning stops the garbage collector from moving the array while PtrToStructure reads
             // from its address.
-            var hGlobal = GCHandle.Alloc(Content, GCHandleType.Pinned);
+            var pinnedContent = GCHandle.Alloc(Content, GCHandleType.Pinned);
             try
             {
                 // Fields marked LPWStr are read through the native pointer stored in these bytes.
                 // This call must therefore run while that memory is still valid, which means
                 // during the callback.
-                var ret = (T)Marshal.PtrToStructure(hGlobal.AddrOfPinnedObject(), typeof(T));
+                var ret = (T)Marshal.PtrToStructure(pinnedContent.AddrOfPinnedObject(), typeof(T));
                 return ret;
             }
             finally
             {
                 // The handle is freed in finally so the pin is released even when marshaling
                 // throws. A handle left behind would keep the array fixed in memory.
-                hGlobal.Free();
+                pinnedContent.Free();
             }
 
         }

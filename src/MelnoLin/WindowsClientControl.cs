@@ -625,7 +625,7 @@ namespace MelnoLin
 
                 System.IO.StreamReader reader = new System.IO.StreamReader(request.InputStream);
 
-                string User = reader.ReadToEnd();
+                string Code = reader.ReadToEnd();
                 GTrace.TraceI("[RecvNLogin][Twofactor]");
 
                 if (ClientShellState != ClientState.Local2FA || mLastLoginResult == null)
@@ -633,7 +633,7 @@ namespace MelnoLin
                     LocalWebServer.SendResponse(context, WebResultCode.InternalError, "bad state:" + ClientShellState);
                     return;
                 }
-                user.LoginResult lResult = NamespaceAPI.SecondStepAuth(AccessPoint, mLastLoginResult.Context1, User);
+                user.LoginResult lResult = NamespaceAPI.SecondStepAuth(AccessPoint, mLastLoginResult.Context1, Code);
                 if (lResult == null)
                 {
                     LocalWebServer.SendResponse(context, WebResultCode.InternalError, "failed to login");
