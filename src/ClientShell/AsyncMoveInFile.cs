@@ -66,7 +66,7 @@ namespace ClientShell
         {
             GladCloudFileHandle hd = null;
             HRESULT hr = FileClientHandleMgr.CreateNewFile(
-                FileCloudName, false, out hd, (UInt32)mProcessId, mProcessName);
+                FileCloudName, false, out hd, mProcessId, mProcessName);
             if (hr.Failed)
             {
                 GTrace.TraceE("[VDisk][AyncMoveIn]" + FileName + "," + FileCloudName + ", failed to open file:" + hr.HexString);
@@ -141,7 +141,7 @@ namespace ClientShell
         {
             GladCloudFileHandle hd = null;
             HRESULT hr = FileClientHandleMgr.CreateNewFile(
-                FolderCloudName, true, out hd, (UInt32)mProcessId, mProcessName);
+                FolderCloudName, true, out hd, mProcessId, mProcessName);
             if (hr.Failed)
                 GTrace.TraceE("[VDisk][AyncMoveIn][CreateFolder]" + FolderCloudName + "," + mProcessName + "," + hr.HexString);
             else

@@ -604,8 +604,7 @@ namespace ClientShell
                 {
                     // int.Parse accepts surrounding spaces, so "12 " parses. A non-numeric index
                     // throws and skips only that line.
-                    int indexInt = int.Parse(indexString);
-                    AddGladBrandingUIString(indexInt, valueString);
+                    AddGladBrandingUIString(int.Parse(indexString), valueString);
                 }
                 catch (Exception e) {
                 }

@@ -60,8 +60,7 @@ namespace ClientShell
                         // The decrypted text holds one entry per line: port, user name, password.
                         // Fewer than three lines throw, and the catch below leaves the type as
                         // SQLite.
-                        string de = CommonUtilsShared.DecryptString(cfg, "<config-decryption-key>");
-                        string[] sa = de.Split('\n');
+                        string[] sa = CommonUtilsShared.DecryptString(cfg, "<config-decryption-key>").Split('\n');
                         Trace.WriteLine("[DBMgr]LoadConfig: posgres-2:" + sa.Length);
 
                         // mConnString always names the "main" database. mNoDBConnString names

@@ -64,8 +64,7 @@ namespace ClientShell
         /// </summary>
         public void AddParameter(DbCommand cmd, string parameterName, object value)
         {
-            var comm = (NpgsqlCommand)cmd;
-            comm.Parameters.AddWithValue(parameterName, value);
+            ((NpgsqlCommand)cmd).Parameters.AddWithValue(parameterName, value);
         }
 
         //
@@ -152,7 +151,6 @@ namespace ClientShell
                 cmd.Connection = ((DBPostgresConn)Conn).DBConnection;
                 cmd.Transaction = (NpgsqlTransaction)DbT;
 
-                NpgsqlCommand mycmd = (NpgsqlCommand)cmd;
                 using (DataSet myDataSet = new DataSet())
                 using (NpgsqlDataAdapter da = new NpgsqlDataAdapter())
                 {
@@ -160,8 +158,7 @@ namespace ClientShell
                     da.Fill(myDataSet);
                     // The DataTable is returned from inside the using that disposes its DataSet;
                     // callers read rows from it afterwards.
-                    DataTable dataTable = myDataSet.Tables[0];
-                    return dataTable;
+                    return myDataSet.Tables[0];
                 }
             }
             catch (Exception ex)
@@ -257,17 +254,15 @@ namespace ClientShell
             TableName = TableName.ToLower();
             try
             {
-                char[] splitter = { ';' };
                 // Takes the catalog name from the "Database=" entry of the connection string. For
                 // "Host=localhost;Port=5432;Database=main;" dbName becomes "main". A key with
                 // spaces around it, or a value containing '=', is skipped, which leaves dbName
                 // empty.
-                string[] conStrArray = m_ConString.Split(splitter);
+                string[] conStrArray = m_ConString.Split(';');
                 string dbName = "";
                 foreach (string str in conStrArray)
                 {
-                    char[] splitter1 = { '=' };
-                    string[] keyValue = str.Split(splitter1);
+                    string[] keyValue = str.Split('=');
                     if (keyValue.Length != 2)
                         continue;
                     if (String.Compare(keyValue[0], "database", true) == 0)
@@ -365,8 +360,7 @@ namespace ClientShell
         /// </summary>
         public void SetDBCommandTimeOut(DbCommand cmd, int Seconds)
         {
-            NpgsqlCommand myCmd = (NpgsqlCommand)cmd;
-            myCmd.CommandTimeout = Seconds;
+            ((NpgsqlCommand)cmd).CommandTimeout = Seconds;
         }
         #endregion
     }

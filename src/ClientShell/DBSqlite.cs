@@ -65,8 +65,7 @@ namespace ClientShell
         /// </summary>
         public void AddParameter(DbCommand cmd, string parameterName, object value)
         {
-            var comm = (SqliteCommand)cmd;
-            comm.Parameters.AddWithValue(parameterName, value);
+            ((SqliteCommand)cmd).Parameters.AddWithValue(parameterName, value);
         }
 
         //
@@ -149,11 +148,9 @@ namespace ClientShell
                 cmd.Connection = ((DBSqliteConn)Conn).DBConnection;
                 cmd.Transaction = (SqliteTransaction)DbT;
 
-                SqliteCommand mycmd = (SqliteCommand)cmd;
-
                 // Copies the reader into a DataTable by hand. SQLite types each value, not each
                 // column, so the columns take any type and each value keeps the reader's own.
-                using (SqliteDataReader sr = mycmd.ExecuteReader())
+                using (SqliteDataReader sr = ((SqliteCommand)cmd).ExecuteReader())
                 {
                     DataTable dataTable = new DataTable();
                     int fieldCount = sr.FieldCount;
@@ -287,8 +284,7 @@ namespace ClientShell
 
         public void SetDBCommandTimeOut(DbCommand cmd, int Seconds)
         {
-            var myCmd = (SqliteCommand)cmd;
-            myCmd.CommandTimeout = Seconds;
+            ((SqliteCommand)cmd).CommandTimeout = Seconds;
         }
         #endregion
     }

@@ -42,8 +42,7 @@ namespace ClientShell
         }
         public void EndTranscation(object DbT)
         {
-            var trans = (SqliteTransaction)DbT;
-            trans.Commit();
+            ((SqliteTransaction)DbT).Commit();
         }
         public SqliteConnection DBConnection
         {

@@ -394,7 +394,7 @@ namespace ClientShell
             {
                 case 0:
                     return HRESULT.SUCCESS;
-                case 0xDEAD0048:
+                case WOSRESULT.WR_NOT_FOUND_CODE:
                     return HRESULT.E_FILENOTFOUND;
                 default:
                     break;

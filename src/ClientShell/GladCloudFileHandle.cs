@@ -138,16 +138,14 @@ namespace ClientShell
         {
             if (mHandle == null)
                 return HRESULT.E_FILENOTFOUND;
-            WOSRESULT r = CloudFileHandleMgr.SetPendingDelete((CloudFileHandle)mHandle, Delete);
-            return HRESULT.FromWRESULT(r);
+            return HRESULT.FromWRESULT(CloudFileHandleMgr.SetPendingDelete((CloudFileHandle)mHandle, Delete));
         }
 
         public HRESULT Rename(string dstName, bool ReplaceIfExists)
         {
             if (mHandle == null)
                 return HRESULT.E_FILENOTFOUND; // should not happen
-            WOSRESULT r = CloudFileHandleMgr.Rename((CloudFileHandle)mHandle, dstName, ReplaceIfExists);
-            return HRESULT.FromWRESULT(r);
+            return HRESULT.FromWRESULT(CloudFileHandleMgr.Rename((CloudFileHandle)mHandle, dstName, ReplaceIfExists));
         }
 
         public WOSRESULT ListDir(out List<CloudFileInfo> content)

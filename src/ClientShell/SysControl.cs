@@ -592,11 +592,10 @@ DataSize);
                 // keeps it alive for the life of the process.
                 mTaskInfo = (SCHEDULEDTASKINFO*)mMMF.MemoryBlock.ToPointer();
                 System.Diagnostics.Trace.WriteLine("[RunningScheduledTask]Initialize, done:" + mTaskInfo->Count + "," + mTaskInfo->Count);
-                byte* RP = (byte*)mMMF.MemoryBlock.ToPointer();
                 // The status array starts right after the header. EntryStart is the marshalled
                 // header size, so the header must not gain or lose fields unless the native writer
                 // changes with it.
-                mTasks = (SCHEDULEDTASKSTATUS*)(RP + EntryStart);
+                mTasks = (SCHEDULEDTASKSTATUS*)((byte*)mMMF.MemoryBlock.ToPointer() + EntryStart);
                 return true;
             }
             catch (Exception excep)
@@ -755,9 +754,8 @@ DataSize);
                 }
                 mTaskInfo = (RUNNINGTASKINFO*)mMMF.MemoryBlock.ToPointer();
                 System.Diagnostics.Trace.WriteLine("[TaskScoreBoard]Initialize, done:" + mTaskInfo->Count + "," + mTaskInfo->Flags);
-                byte* RP = (byte*)mMMF.MemoryBlock.ToPointer();
                 // The entries follow the RUNNINGTASKINFO header directly.
-                mTasks = (RUNNINGTASKSTATUS*)(RP + EntryStart);
+                mTasks = (RUNNINGTASKSTATUS*)((byte*)mMMF.MemoryBlock.ToPointer() + EntryStart);
                 return true;
             }
             catch (Exception excep)

@@ -18,8 +18,7 @@ namespace ClientShell
 
         public void StartMonitor()
         {
-            ThreadStart ts = new ThreadStart(this.MonitorFunc);
-            mWorker = new Thread(ts);
+            mWorker = new Thread(new ThreadStart(this.MonitorFunc));
             // Reset before Start so the event left signalled by an earlier stop does not end the
             // new thread at once.
             mStopEvent.Reset();

@@ -347,7 +347,7 @@ namespace ClientShell
                     paras[1].Trim());
                 if (!wosResult.Success)
                 {
-                    if (wosResult.mErrorCode == 0xDEAD0044)
+                    if (wosResult.mErrorCode == FileServer.WR_ACCESS_DENIED)
                         PelleNex.LocalWebServer.SendResponse(context, PelleNex.WebResultCode.Failure, "failed to attach: Access Denied");
                     else
                         PelleNex.LocalWebServer.SendResponse(context, PelleNex.WebResultCode.Failure, "failed to attach:" + wosResult.Reason);
@@ -388,8 +388,7 @@ namespace ClientShell
                 {
                     try
                     {
-                        UInt32 nLevel = UInt32.Parse(paras[1].Trim());
-                        TraceCounterWin.SetTraceLevel(nLevel);
+                        TraceCounterWin.SetTraceLevel(UInt32.Parse(paras[1].Trim()));
                     }
                     catch (System.Exception)
                     {
@@ -431,8 +430,7 @@ namespace ClientShell
                 System.Diagnostics.EventLogEntryType entryType = System.Diagnostics.EventLogEntryType.Information;
                 try
                 {
-                    int nType = int.Parse(paras[1]);
-                    entryType = (System.Diagnostics.EventLogEntryType)nType;
+                    entryType = (System.Diagnostics.EventLogEntryType)int.Parse(paras[1]);
                 }
                 catch (System.Exception)
                 {
@@ -1554,8 +1552,7 @@ namespace ClientShell
                     status.UserId = PelleNex.ClientCtrl.SessionUserId;
 
 
-                    Uri myUri = new Uri(status.AccessPoint);
-                    status.CookieDomain = myUri.DnsSafeHost;
+                    status.CookieDomain = new Uri(status.AccessPoint).DnsSafeHost;
                     status.ProductName = PelleNex.BrandingMgrBase.ProductName;
 
                     String appIcon = PelleNex.BrandingMgrBase.ProductIcon;
@@ -2058,8 +2055,7 @@ namespace ClientShell
                             if (dPercent > 99.9)
                                 dPercent = 99.9;
 
-                            int nPercent = (int)dPercent;
-                            status.SyncProgress = nPercent;
+                            status.SyncProgress = (int)dPercent;
                         }
                         status.SyncStatus = BrandingMgrWin.GetUIString("Syncing (%d items)", 32).
                             Replace("%d", "" + nTotalSubTasks);

@@ -75,8 +75,7 @@ namespace MelnoLin
                 // Fields marked LPWStr are read through the native pointer stored in these bytes.
                 // This call must therefore run while that memory is still valid, which means
                 // during the callback.
-                var ret = (T)Marshal.PtrToStructure(pinnedContent.AddrOfPinnedObject(), typeof(T));
-                return ret;
+                return (T)Marshal.PtrToStructure(pinnedContent.AddrOfPinnedObject(), typeof(T));
             }
             finally
             {

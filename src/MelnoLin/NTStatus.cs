@@ -58,13 +58,13 @@ namespace MelnoLin
         /// </summary>
         public NTStatus(WOSRESULT wr)
         {
-            switch ((UInt32)wr.mErrorCode)
+            switch (wr.mErrorCode)
             {
                 case 0:
                     StatusCode = (int)STATUS_SUCCESS;
                     break;
 
-                case 0xDEAD0048:
+                case WOSRESULT.WR_NOT_FOUND_CODE:
                     StatusCode = (int)STATUS_NO_SUCH_FILE;
                     break;
 

@@ -247,9 +247,7 @@ namespace MelnoLin
 
                 // The Path must be a StorageFolder, so the sync root folder has to exist before
                 // registration.
-                StorageFolder folder = await StorageFolder.GetFolderFromPathAsync(iProvider.SyncRoot);
-                IStorageFolder folder1 = folder;
-                provider_info.Path = folder1;
+                provider_info.Path = await StorageFolder.GetFolderFromPathAsync(iProvider.SyncRoot);
                 provider_info.Context = null;
                 StorageProviderSyncRootManager.Register(provider_info);
             }
@@ -305,7 +303,7 @@ namespace MelnoLin
             {
                 GTrace.TraceE("[SyncEngine][GetPlaceholderBasicInfo][get]" + LocalPath + "," +BufferSize+","
                    +returnLength+", failed:" + res.HexString);
-                if (res.HexString == "80070178") //every sync root member not placeholder
+                if (res.HexString == HRESULT.E_NOT_CLOUD_FILE.HexString) //every sync root member not placeholder
                     placeholder_basic_info.InSyncState = CF_IN_SYNC_STATE.CF_IN_SYNC_STATE_NOT_CLOUDFILE;
                 return placeholder_basic_info;
             }

@@ -76,7 +76,7 @@ namespace MelnoLin
 
         public static bool StartClient(IWindowsClientInterface wcw)
         {
-            ClientOSEnv.GladClient = (IGladClientInterface)wcw;
+            ClientOSEnv.GladClient = wcw;
 
             WindowsClient = wcw;
 
@@ -201,7 +201,7 @@ namespace MelnoLin
                 ///Start Sharedrives
                 GTrace.TraceI("[MountShareDrives]prepare list");
                 GladDriveLetterList = NamespaceAPIBase.GetDriveLetterList();
-                if (GladDriveLetterList == null || (((user.Result)GladDriveLetterList).Success == false))
+                if (GladDriveLetterList == null || GladDriveLetterList.Success == false)
                 {
                     GTrace.TraceI("[MountShareDrives]prepare list, failed");
                 }
@@ -241,7 +241,7 @@ namespace MelnoLin
             if (MountShareDrive == true)
             {
                 //try to buffer the drive letter list
-                if (GladDriveLetterList == null || ((user.Result)GladDriveLetterList).Success == false)
+                if (GladDriveLetterList == null || GladDriveLetterList.Success == false)
                 {
                     string Json = ClientShell.BrandingMgrWin.GetUIString(null, 19999);
                     if (string.IsNullOrEmpty(Json) == true)
@@ -258,7 +258,7 @@ namespace MelnoLin
             }
 
             //SetHideHomeDrive
-            if ((HideHomeDrive & MountShareDrive) && GladDriveLetterList != null && ((user.Result)GladDriveLetterList).Success == true)
+            if ((HideHomeDrive & MountShareDrive) && GladDriveLetterList != null && GladDriveLetterList.Success == true)
             {
                 string HomeDrvLetter = TraceCounter.GetDriveLetter();
                 if (string.IsNullOrEmpty(HomeDrvLetter) == true)
@@ -300,7 +300,7 @@ namespace MelnoLin
             try
             {
                 if (mSysCtrl != null)
-                    SystemControl.ExecuteCmd((ClientCmd)GladCoreLib.ClientCmd.UpdateHomeDriveBitMask, bitmask.ToString());
+                    SystemControl.ExecuteCmd(ClientCmd.UpdateHomeDriveBitMask, bitmask.ToString());
                 string regPath = @"Software\Microsoft\Windows\CurrentVersion\Policies\Explorer";
                 using (RegistryKey root = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32))
                 {
@@ -397,8 +397,7 @@ namespace MelnoLin
                 String DriveLetter = GladCoreLib.TraceCounter.GetDriveLetter();
                 if (String.IsNullOrEmpty(DriveLetter) == false)
                 {
-                    string O = DriveLetter + ":" + File;
-                    ProcessStartInfo p = new ProcessStartInfo(O.Replace("/", "\\"));
+                    ProcessStartInfo p = new ProcessStartInfo((DriveLetter + ":" + File).Replace("/", "\\"));
                     p.UseShellExecute = true;
                     Process.Start(p);
                 }
@@ -414,8 +413,7 @@ namespace MelnoLin
                 String DriveLetter = GladCoreLib.TraceCounter.GetDriveLetter();
                 if (String.IsNullOrEmpty(DriveLetter) == false)
                 {
-                    string O = DriveLetter + ":";
-                    ProcessStartInfo p = new ProcessStartInfo(O);
+                    ProcessStartInfo p = new ProcessStartInfo(DriveLetter + ":");
                     p.UseShellExecute = true;
                     Process.Start(p);
                 }
@@ -431,8 +429,7 @@ namespace MelnoLin
             String DriveLetter = GladCoreLib.TraceCounter.GetDriveLetter();
             if (String.IsNullOrEmpty(DriveLetter) == false)
             {
-                string O = DriveLetter + ":" + File;
-                ProcessStartInfo p = new ProcessStartInfo(Path.GetDirectoryName(O.Replace("/", "\\")));
+                ProcessStartInfo p = new ProcessStartInfo(Path.GetDirectoryName((DriveLetter + ":" + File).Replace("/", "\\")));
                 p.UseShellExecute = true;
                 Process.Start(p);
             }
