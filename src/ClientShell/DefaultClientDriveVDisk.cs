@@ -325,7 +325,7 @@ namespace ClientShell
         }
         /// <summary>
         /// Items that are being deleted, the two records skipped by id, and temp files are left
-        /// out. The rest are sorted by name using culture-sensitive CompareTo.
+        /// out. The rest are sorted by name, ordinal and case-insensitive.
         /// </summary>
         public HRESULT EnumeateFolder(string FolderPath,out List<CloudFileInfo> content, PRJ_CALLBACK_DATA callbackData)
         {
@@ -371,9 +371,9 @@ namespace ClientShell
                 content.Add(aitem);
             }
             content.Sort(
-                            (CloudFileInfo firstPair, CloudFileInfo nextPair) =>
+                            (CloudFileInfo firstItem, CloudFileInfo nextItem) =>
                             {
-                                return String.Compare(firstPair.RecordName, nextPair.RecordName, StringComparison.OrdinalIgnoreCase);
+                                return String.Compare(firstItem.RecordName, nextItem.RecordName, StringComparison.OrdinalIgnoreCase);
                             }
                         );
             return HRESULT.SUCCESS;
